@@ -1,0 +1,9 @@
+namespace Styx.Tools.TestingTool
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    class TestMethod
+    {
+    }
+}
