@@ -147,8 +147,8 @@ namespace Styx.Logging
             _id = null;
             _timeTrace = DateTime.MinValue;
             _component = String.Empty;
-            _category = Category.Undefined;
-            _severity = Severity.Undefined;
+            _category = Category.Unspecified;
+            _severity = Severity.None;
             _message = String.Empty;
             _extendedInfo = String.Empty;
             _stackTrace = String.Empty;

@@ -1148,7 +1148,7 @@ namespace Styx
 			// UuidForm, reversing the 4-, 2- and 2-byte groups puts those fields in big-endian
 			// order. The last 8 bytes are never touched.
 			byte[] serializedData = value.ToByteArray();
-			if (SerializationContext.Current.UuidForm != UuidForm.Guid)
+			if (SerializationContext.Current.UuidForm != UuidForm.Microsoft)
 			{
 				Array.Reverse(serializedData, 0, 4);
 				Array.Reverse(serializedData, 4, 2);
@@ -1426,7 +1426,7 @@ namespace Styx
 			}
 			// The same group reversal as in GuidToStream undoes itself, restoring the layout the
 			// Guid(byte[]) constructor expects.
-			if (SerializationContext.Current.UuidForm != UuidForm.Guid)
+			if (SerializationContext.Current.UuidForm != UuidForm.Microsoft)
 			{
 				Array.Reverse(buffer, 0, 4);
 				Array.Reverse(buffer, 4, 2);

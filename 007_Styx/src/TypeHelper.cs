@@ -155,7 +155,7 @@ namespace Styx
                 // Aliases can't be replaced, including the built-in ones.
                 if (_aliases.ContainsKey(alias))
                     throw new ArgumentException(
-                        string.Format(Properties.Resources.Tmp_TypeAliasIsAlreadyRegistered, alias),
+                        string.Format(Properties.Resources.Tmp_TypeAliasIsAlreadyRegistered, alias, _aliases[alias]),
                         "alias");
 
                 _aliases.Add(alias, typeName);

@@ -385,7 +385,7 @@ namespace Styx.Configuration
                  ( ( config.Attributes["factory"] != null ) && ( config.Attributes["factory"].Value != "" ) ) )
             {
                 // Exactly one of type and factory must be present and non-empty.
-                throw new ConfigurationException( string.Format( Properties.Resources.Tmp_XmlNodeCanNotHaveBothAttributes, config.Name, "type", "factory" ) );
+                throw new ConfigurationException( string.Format( Properties.Resources.Tmp_XmlNodeCanNotHaveBothAttributes, "type", "factory" ) );
             }
 
             // try to retrieve the object or factory type. type is handled first and then factory.
@@ -400,7 +400,7 @@ namespace Styx.Configuration
             }
             else
             {
-                throw new ConfigurationException( string.Format( Properties.Resources.Tmp_XmlNodeDoesNotHaveAnyOfTwoAttributes, config.Name, "type", "factory" ) );
+                throw new ConfigurationException( string.Format( Properties.Resources.Tmp_XmlNodeDoesNotHaveAnyOfTwoAttributes, "type", "factory" ) );
             }
 
             if ( t.IsGenericTypeDefinition )

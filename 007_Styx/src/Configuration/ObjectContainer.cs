@@ -273,7 +273,7 @@ namespace Styx.Configuration
 			if ( ( ( node.Attributes["type"] != null ) && ( node.Attributes["type"].Value != "" ) ) &&
 				 ( ( node.Attributes["factory"] != null ) && ( node.Attributes["factory"].Value != "" ) ) )
 			{
-				throw new ConfigurationException( string.Format( Properties.Resources.Tmp_XmlNodeCanNotHaveBothAttributes, node.Name, "type", "factory" ) );
+				throw new ConfigurationException( string.Format( Properties.Resources.Tmp_XmlNodeCanNotHaveBothAttributes, "type", "factory" ) );
 			}
 
 			// try to retrieve the object or factory type. type is handled first and then factory.
@@ -288,7 +288,7 @@ namespace Styx.Configuration
 			}
 			else
 			{
-				throw new ConfigurationException( string.Format( Properties.Resources.Tmp_XmlNodeDoesNotHaveAnyOfTwoAttributes, node.Name, "type", "factory" ) );
+				throw new ConfigurationException( string.Format( Properties.Resources.Tmp_XmlNodeDoesNotHaveAnyOfTwoAttributes, "type", "factory" ) );
 			}
 
 			// Generic arguments come from parameters/type elements in document order and must

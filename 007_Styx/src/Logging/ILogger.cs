@@ -47,6 +47,18 @@ namespace Styx.Logging
         /// </summary>
         /// <remarks>Any functional errors related to unexpected behavior. Programming errors should be logged as trace or debug with exception category.</remarks>
         Error = 5,
+
+        /// <summary>
+        /// Critical errors.
+        /// </summary>
+        /// <remarks>Errors after which the component can't go on working.</remarks>
+        Critical = 6,
+
+        /// <summary>
+        /// Events.
+        /// </summary>
+        /// <remarks>Notable events of a component's life, e.g. a connection accepted or closed.</remarks>
+        Event = 7,
     }
 
     /// <summary>
@@ -128,7 +140,32 @@ namespace Styx.Logging
         /// <summary>
         /// Entity compatibility.
         /// </summary>
-        Compatibility
+        Compatibility,
+
+        /// <summary>
+        /// Application.
+        /// </summary>
+        Application,
+
+        /// <summary>
+        /// Channels.
+        /// </summary>
+        Channel,
+
+        /// <summary>
+        /// Anything else.
+        /// </summary>
+        Other,
+
+        /// <summary>
+        /// Sessions.
+        /// </summary>
+        Session,
+
+        /// <summary>
+        /// System.
+        /// </summary>
+        System
     }
 
     /// <summary>
