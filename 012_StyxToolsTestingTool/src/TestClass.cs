@@ -33,9 +33,9 @@ namespace Styx.Tools.TestingTool
             _tests = new List<TestItem>();
             _isEnabled = true;
             _isSucceeded = null;
-            // Overwritten by Reset at the start of Run, so these values are never reported.
-            _startTimeStamp = DateTime.MinValue;
-            _endTimeStamp = DateTime.MinValue;
+            // Null until Run sets them, so a class that never ran is reported as "not defined".
+            _startTimeStamp = null;
+            _endTimeStamp = null;
             _instance = null;
 
             object[] attributes = _type.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false);
@@ -62,9 +62,9 @@ namespace Styx.Tools.TestingTool
                 this.LoadTests(type.BaseType);
             }
 
-            // GetMethods already returns inherited public methods, so a test declared in a base
-            // type is found again at each level below it and added more than once.
-            MethodInfo[] methods = type.GetMethods( BindingFlags.Instance | BindingFlags.Public );
+            // Only the methods declared at this level, so a test declared in a base type is added
+            // once.
+            MethodInfo[] methods = type.GetMethods( BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly );
             foreach (MethodInfo method in methods)
             {
                 // Each method takes only its first matching role; a method marked both as setup
@@ -162,16 +162,11 @@ namespace Styx.Tools.TestingTool
 
                 _startTimeStamp = DateTime.Now;
 
-                // A failure to create or initialise stops the class; its tests keep a null result
-                // and show as skipped.
-                if ((_exception = this.CreateObject()) != null)
+                // A failure to create or initialise drops the shared instance; each test then
+                // builds its own, meets the same failure and reports it as failed.
+                if ((_exception = this.CreateObject()) != null || (_exception = this.ClassInitialize()) != null)
                 {
-                    return;
-                }
-
-                if ((_exception = this.ClassInitialize()) != null)
-                {
-                    return;
+                    this.DestroyObject();
                 }
 
                 foreach (var item in _tests)

@@ -129,15 +129,14 @@ namespace Styx.Tools.TestingTool
                     if(_exception != null)
                     {
                         // Invoke wraps the target's exception in TargetInvocationException, so the
-                        // inner exception is the real one. For a constructor failure the inner
-                        // exception may be null, and the test then counts as passed.
-                        _exception = _exception.InnerException;
+                        // inner exception is the real one; without one the exception itself is kept.
+                        _exception = _exception.InnerException ?? _exception;
                         return;
                     }
                     _exception = _class.ClassInitialize();
                     if (_exception != null)
                     {
-                        _exception = _exception.InnerException;
+                        _exception = _exception.InnerException ?? _exception;
                         return;
                     }
                     wasCreated = true;
@@ -145,7 +144,7 @@ namespace Styx.Tools.TestingTool
                 _exception = _class.TestInitialize();
                 if (_exception != null)
                 {
-                    _exception = _exception.InnerException;
+                    _exception = _exception.InnerException ?? _exception;
                     return;
                 }
                 try
@@ -161,11 +160,11 @@ namespace Styx.Tools.TestingTool
                 catch (Exception ex)
                 {
                     // The exception type must match exactly; a derived type counts as a failure.
-                    // Its InnerException is assumed to be set, as it is for exceptions coming out
-                    // of Invoke.
-                    if (_expectedException == null || ex.InnerException.GetType() != _expectedException.ExceptionType)
+                    // An exception from Invoke itself has no inner exception and is kept whole.
+                    Exception thrown = ex.InnerException ?? ex;
+                    if (_expectedException == null || thrown.GetType() != _expectedException.ExceptionType)
                     {
-                        _exception = ex.InnerException;
+                        _exception = thrown;
                     }
                 }
                 // The test cleanup result is ignored and does not affect the outcome.

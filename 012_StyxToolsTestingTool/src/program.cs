@@ -222,11 +222,10 @@ namespace Styx.Tools.TestingTool
             }
             logFile.WriteEndElement();
             logFile.WriteStartElement("starttime");
-            // "hh" is the 12-hour clock with no AM/PM marker, so 13:05 and 01:05 print the same.
-            logFile.WriteString(startTime.ToString("dd.MM.yyyy hh:mm:ss.fffffff"));
+            logFile.WriteString(startTime.ToString("dd.MM.yyyy HH:mm:ss.fffffff"));
             logFile.WriteEndElement();
             logFile.WriteStartElement("endtime");
-            logFile.WriteString(endTime.ToString("dd.MM.yyyy hh:mm:ss.fffffff"));
+            logFile.WriteString(endTime.ToString("dd.MM.yyyy HH:mm:ss.fffffff"));
             logFile.WriteEndElement();
             logFile.WriteStartElement("duration");
             logFile.WriteString((endTime - startTime).ToString());
@@ -260,11 +259,16 @@ namespace Styx.Tools.TestingTool
             {
                 Directory.CreateDirectory(dstStylesDir);
             }
+            // A report written beside the tool already has its Styles; a file can't be copied
+            // onto itself.
+            if (xslFile != dstStylesDir)
+            {
             File.Copy(Path.Combine(xslFile, "TestLog.css"), Path.Combine(dstStylesDir, "TestLog.css"), true);
             File.Copy(Path.Combine(xslFile, "TestLog.xsl"), Path.Combine(dstStylesDir, "TestLog.xsl"), true);
             File.Copy(Path.Combine(xslFile, "Symbol-Check.png"), Path.Combine(dstStylesDir, "Symbol-Check.png"), true);
             File.Copy(Path.Combine(xslFile, "Symbol-Error.png"), Path.Combine(dstStylesDir, "Symbol-Error.png"), true);
             File.Copy(Path.Combine(xslFile, "Symbol-Help.png"), Path.Combine(dstStylesDir, "Symbol-Help.png"), true);
+            }
 
             // Exit code 1 signals failures to build scripts; it is only set when an output file
             // was written.
@@ -324,7 +328,7 @@ namespace Styx.Tools.TestingTool
                     // a disabled class has them cleared by Reset and shows "not defined".
                     if (testClass.StartTimeStamp != null)
                     {
-                        logFile.WriteString(testClass.StartTimeStamp.Value.ToString("dd.MM.yyyy hh:mm:ss.fffffff"));
+                        logFile.WriteString(testClass.StartTimeStamp.Value.ToString("dd.MM.yyyy HH:mm:ss.fffffff"));
                     }
                     else
                     {
@@ -334,7 +338,7 @@ namespace Styx.Tools.TestingTool
                     logFile.WriteStartElement("endtime");
                     if (testClass.EndTimeStamp != null)
                     {
-                        logFile.WriteString(testClass.EndTimeStamp.Value.ToString("dd.MM.yyyy hh:mm:ss.fffffff"));
+                        logFile.WriteString(testClass.EndTimeStamp.Value.ToString("dd.MM.yyyy HH:mm:ss.fffffff"));
                     }
                     else
                     {
@@ -410,7 +414,7 @@ namespace Styx.Tools.TestingTool
                     logFile.WriteStartElement("starttime");
                     if (test.StartTimeStamp != null)
                     {
-                        logFile.WriteString(test.StartTimeStamp.Value.ToString("dd.MM.yyyy hh:mm:ss.fffffff"));
+                        logFile.WriteString(test.StartTimeStamp.Value.ToString("dd.MM.yyyy HH:mm:ss.fffffff"));
                     }
                     else
                     {
@@ -420,7 +424,7 @@ namespace Styx.Tools.TestingTool
                     logFile.WriteStartElement("endtime");
                     if (test.EndTimeStamp != null)
                     {
-                        logFile.WriteString(test.EndTimeStamp.Value.ToString("dd.MM.yyyy hh:mm:ss.fffffff"));
+                        logFile.WriteString(test.EndTimeStamp.Value.ToString("dd.MM.yyyy HH:mm:ss.fffffff"));
                     }
                     else
                     {
