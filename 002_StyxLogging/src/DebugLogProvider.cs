@@ -24,28 +24,11 @@ namespace Styx.Logging
             _categories = new Dictionary<Category, Boolean>();
 
             // Disabling a given severity, category would stop the call to the provider.
-            _severities.Add( Severity.Diagnostic, true );
-            _severities.Add( Severity.Error, true );
-            _severities.Add( Severity.Exception, true );
-            _severities.Add( Severity.Fatal, true );
-            _severities.Add( Severity.Info, true );
-            _severities.Add( Severity.Warning, true );
+            foreach ( Severity severity in Enum.GetValues( typeof (Severity) ) )
+                _severities.Add( severity, true );
 
-            _categories.Add( Category.Behavior, true );
-            _categories.Add( Category.Blackspot, true );
-            _categories.Add( Category.BlackMagic, true );
-            _categories.Add( Category.Combat, true );
-            _categories.Add( Category.Database, true );
-            _categories.Add( Category.DiagSpam, true );
-            _categories.Add( Category.Grinding, true );
-            _categories.Add( Category.Group, true );
-            _categories.Add( Category.InternalDb, true );
-            _categories.Add( Category.Login, true );
-            _categories.Add( Category.Lua, true );
-            _categories.Add( Category.Mesh, true );
-            _categories.Add( Category.Movement, true );
-            _categories.Add( Category.None, true );
-            _categories.Add( Category.Objects, true );
+            foreach ( Category category in Enum.GetValues( typeof (Category) ) )
+                _categories.Add( category, true );
         }
 
         /// <summary>
@@ -95,8 +78,7 @@ namespace Styx.Logging
 
         /// <summary>
         /// Returns before doing anything else when the master switch is off, the severity is off or
-        /// the category is off. A severity or category with no entry in the tables throws
-        /// KeyNotFoundException instead of being filtered.
+        /// the category is off; otherwise writes the record to the debug output.
         /// </summary>
         public void Write(
             Severity severity, Category category, String component, String message, String extendedInfo, String stack,
@@ -105,6 +87,13 @@ namespace Styx.Logging
             // Check that we're enabled, and that our severity/category are enabled.
             if ( !_isEnabled || !_severities[severity] || !_categories[category] )
                 return;
+
+            System.Diagnostics.Debug.WriteLine(
+                String.Format( "{0} {1} {2} [{3}]: {4}", severity, category, component, threadId, message ) );
+            if ( !String.IsNullOrEmpty( extendedInfo ) )
+                System.Diagnostics.Debug.WriteLine( extendedInfo );
+            if ( !String.IsNullOrEmpty( stack ) )
+                System.Diagnostics.Debug.WriteLine( stack );
         }
 
         #endregion
