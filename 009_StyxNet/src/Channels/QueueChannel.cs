@@ -252,7 +252,7 @@ namespace Styx.Net.Channels
         private void EndSendCallback(object state)
         {
             AsyncResult<QueueChannel, IPacket> asyncResult = state as AsyncResult<QueueChannel, IPacket>;
-            if (state == null)
+            if (asyncResult == null)
             {
                 return;
             }

@@ -222,7 +222,8 @@ namespace Styx.Net.Hosts
                     CultureInfo.InvariantCulture, Resources.Tmp_UnknownNetworkInterface, _interfaceId));
             }
 
-            if (adapter.OperationalStatus == OperationalStatus.Up)
+            // Linux reports the loopback adapter's status as Unknown, so it counts as up.
+            if ((adapter.OperationalStatus == OperationalStatus.Up || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback))
             {
                 // This throws if the adapter has no IPv4 address. Nothing has changed state yet
                 // when it does.
@@ -663,12 +664,12 @@ namespace Styx.Net.Hosts
                     {
                         string tmp = "";
                         if (!(_socket.LocalEndPoint as IPEndPoint).Address.Equals(addr) ||
-                            adapter.OperationalStatus != OperationalStatus.Up)
+                            (adapter.OperationalStatus != OperationalStatus.Up && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback))
                         {
                             //ip address has changed or interface has gone down
                             if (_logger.IsEnabled)
                             {
-                                if (adapter.OperationalStatus != OperationalStatus.Up)
+                                if ((adapter.OperationalStatus != OperationalStatus.Up && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback))
                                 {
                                     //interface is down
                                     tmp = String.Format(CultureInfo.InvariantCulture,
@@ -714,7 +715,7 @@ namespace Styx.Net.Hosts
                     }
 
 
-                    if (adapter.OperationalStatus == OperationalStatus.Up)
+                    if ((adapter.OperationalStatus == OperationalStatus.Up || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback))
                     {
                         // Rebinding happens only while the host is meant to be open and has no
                         // live listener. A socket that still matches is left alone.
