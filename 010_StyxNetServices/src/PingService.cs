@@ -13,6 +13,7 @@ namespace Styx.Net.Services
     }
 
     [NetworkAccessible]
+    [System.Runtime.InteropServices.Guid("3C1E5F0A-9B7D-4E21-8A6F-2D4B7C9E1F03")]
     public interface IPingService
     {
         TimeSpan PingPeriod { get;set;}
@@ -28,6 +29,7 @@ namespace Styx.Net.Services
     /// Begin/End pair.
     /// </summary>
     [NetworkAccessible]
+    [System.Runtime.InteropServices.Guid("7E2A9D14-5C3B-4F80-B1D6-8A0E4F27C5B9")]
     public interface IAsyncPingService
     {
         /// <summary>

@@ -144,7 +144,7 @@ namespace Styx.Tests
             string output = Run(dir, "ServiceHost.exe /config:server.xml /command:serialization /command:objects /command:start /command:state /command:pause /command:state /command:resume /command:stop /command:state /command:exit");
             Assert.Contains("Config loaded successfully", output);
             Assert.Contains("Byte Order: BigEndian", output);
-            Assert.Contains("Object name='HostState', type='Styx.ManageableObject'", output);
+            Assert.Contains("Object name='ServiceHost', type='Styx.Net.Services.ServiceHost'", output);
             Assert.Contains("State: Working", output);
             Assert.Contains("State: Paused", output);
             Assert.Contains("State: Stopped", output);

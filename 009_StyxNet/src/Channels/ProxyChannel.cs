@@ -1304,6 +1304,7 @@ namespace Styx.Net.Channels
             lock (_lock)
             {
                 this._session = new Session(this._primaryChannel, this);
+                this._session.CallProvider.AnswerTimeout = _answerTimeout;
                 // Session events are relayed through this object. A session fault is what starts
                 // an automatic reopen through FaultedHandler.
                 this._session.CallProvider.EventRaised += new EventHandler<ServiceEventArgs>(this.CallManager_EventRaised);
@@ -1778,7 +1779,7 @@ namespace Styx.Net.Channels
             {
                 // If the caller's callback throws, a per-call service is disposed here and the
                 // exception is not passed on.
-                if (context.Data.Service != null && context.Data.Service.InstanceType == ServiceInstanceType.Percall)
+                if (context.Data.Service != null && context.Data.Service.InstanceType == InstanceType.PerCall)
                 {
                     ((IDisposable)context.Data.Service).Dispose();
                 }

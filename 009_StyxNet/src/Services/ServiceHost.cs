@@ -140,7 +140,7 @@ namespace Styx.Net.Services
             {
                 // The channel may be swapped only in the same states that IsReadyForConfiguration
                 // accepts, None and Stopped. The check runs before the lock is taken.
-                if (_manageableObject.State != ObjectState.None && _manageableObject.State != ObjectState.Stopped)
+                if (_manageableObject.State != ObjectState.JustCreated && _manageableObject.State != ObjectState.Stopped)
                 {
                     //you can changed chanel only when state is None or Stopped
                     throw new Exception(Resources.Msg_InvalidState);
@@ -312,6 +312,7 @@ namespace Styx.Net.Services
             // id from the channel alone.
             args.Channel.BindObject = session;
             session.ServiceHost = this;
+            session.CallProvider.AnswerTimeout = AnswerTimeout;
 
             // The session is added to the table before its call provider opens, so AnswerTimeout
             // changes and Dispose already reach it once it can talk to the client.
@@ -376,7 +377,7 @@ namespace Styx.Net.Services
         {
             get
             {
-                return _manageableObject.State == ObjectState.None || _manageableObject.State == ObjectState.Stopped;
+                return _manageableObject.State == ObjectState.JustCreated || _manageableObject.State == ObjectState.Stopped;
             }
         }
 

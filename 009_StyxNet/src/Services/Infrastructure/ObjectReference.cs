@@ -12,12 +12,13 @@ namespace Styx.Net.Services.Infrastructure
     /// <summary>
     ///     Reference to a per-session service instance shared by the sessions attached to it.
     /// </summary>
-    internal sealed class ObjectReference : IServiceReference, IDisposable, ILoggingState, IEventManager
+    internal class ObjectReference : IServiceReference, IDisposable, ILoggingState, IEventManager
     {
 
         #region Fields
 
         private readonly Guid _instanceUid;
+        private readonly InstanceType _instanceType;
         private readonly object _instance;
         private readonly ILogger _logger;
         private readonly List<Session> _sessions;
@@ -37,13 +38,22 @@ namespace Styx.Net.Services.Infrastructure
         /// </summary>
         /// <param name="instance"> The instance object. </param>
         public ObjectReference(object instance)
+            : this(instance, Guid.NewGuid(), InstanceType.PerSession)
+        {
+        }
+
+        /// <summary>
+        /// A reference to a service instance, known by the service's id.
+        /// </summary>
+        protected ObjectReference(object instance, Guid serviceId, InstanceType instanceType)
         {
             _logger = LogManager.CreateLogger(instance.GetType());
             _disposed = false;
             _interfaces = new Dictionary<Guid, ICallTarget>();
             _sessions = new List<Session>();
             _events = new Dictionary<Session, Dictionary<Guid, List<int>>>();
-            _instanceUid = Guid.NewGuid();
+            _instanceUid = serviceId;
+            _instanceType = instanceType;
             _instance = instance;
             // The instance starts with the same logging state as this reference's logger.
             var loggingState = _instance as ILoggingState;
@@ -69,7 +79,7 @@ namespace Styx.Net.Services.Infrastructure
 
         #region Methods
 
-        private void Dispose(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -314,7 +324,7 @@ namespace Styx.Net.Services.Infrastructure
 
         public InstanceType InstanceType
         {
-            get { return InstanceType.PerSession; }
+            get { return _instanceType; }
         }
 
         public bool IsThereActiveSession

@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Styx.Configuration;
+using Styx.Net;
+using Styx.Net.Channels;
+using Styx.Net.Services;
+using Xunit;
+
+namespace Styx.Tests
+{
+    [NetworkAccessible]
+    [Guid("5B0C2E7A-1D43-4F6E-9A85-3C7D1E0B9F42")]
+    public interface ICalculator
+    {
+        int Divide(int dividend, int divisor, out int remainder);
+
+        void Double(ref int value);
+
+        [OneWayCall]
+        void Record(string text);
+    }
+
+    [NetworkService(InstanceType = InstanceType.PerSession)]
+    [Guid("9D4F1A63-2E8B-47C0-B5D9-6A1F3E2C8B07")]
+    public class CalculatorService : ICalculator
+    {
+        public static readonly BlockingCollection<string> Recorded = new BlockingCollection<string>();
+
+        public int Divide(int dividend, int divisor, out int remainder)
+        {
+            remainder = dividend % divisor;
+            return dividend / divisor;
+        }
+
+        public void Double(ref int value)
+        {
+            value *= 2;
+        }
+
+        public void Record(string text)
+        {
+            Recorded.Add(text);
+        }
+    }
+
+    /// <summary>
+    /// A ServiceHost configured as in server.xml, serving PingService and CalculatorService on a
+    /// TcpHost behind stunnel, and a ProxyChannel that reaches it through SslChannelFactory.
+    /// </summary>
+    public sealed class HostFixture : IDisposable
+    {
+        public readonly ServiceHost Host;
+        public readonly ProxyChannel Channel;
+        private readonly Process _stunnel;
+
+        public HostFixture()
+        {
+            int port = Tls.FreePort(), tlsPort;
+            Host = (ServiceHost)ConfigurationManager.CreateObject(Xml.Parse(
+                "<object type='Styx.Net.Services.ServiceHost, Styx.Net'>" +
+                "<host type='Styx.Net.Hosts.TcpHost, Styx.Net'><networkInterface>127.0.0.1</networkInterface><port>" + port + "</port>" +
+                "<channelFactory type='Styx.Tools.ServiceHost.ChannelChainFactory, ServiceHost' />" +
+                "<protocolFactory type='Styx.Tools.ServiceHost.ChannelProtocolFactory, ServiceHost' /></host>" +
+                "<services><service type='Styx.Net.Services.PingService, Styx.Net.Services'><interfaces>" +
+                "<interface type='Styx.Net.Services.IPingService, Styx.Net.Services' /><interface type='Styx.Net.Services.IAsyncPingService, Styx.Net.Services' />" +
+                "</interfaces></service><service type='Styx.Tests.CalculatorService, Styx.Tests' /></services></object>"));
+            Host.Start();
+            _stunnel = Tls.Tunnel(port, out tlsPort);
+            Channel = (ProxyChannel)ConfigurationManager.CreateObject(Xml.Parse(
+                "<object type='Styx.Net.Channels.ProxyChannel, Styx.Net'><autoReopen>false</autoReopen><answerTimeout>00:00:20</answerTimeout>" +
+                "<factories><factory type='Styx.Net.Channels.SslChannelFactory, Styx.Net'><url>127.0.0.1:" + tlsPort +
+                "</url><serverName>localhost</serverName></factory></factories></object>"));
+            Channel.Open();
+        }
+
+        public void Dispose()
+        {
+            Channel.Close();
+            Channel.Dispose();
+            Host.Stop();
+            Host.Dispose();
+            _stunnel.Kill();
+        }
+    }
+
+    public class ServiceTests : IClassFixture<HostFixture>
+    {
+        private readonly HostFixture _fixture;
+
+        public ServiceTests(HostFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void PingReturnsTheValueSent()
+        {
+            IPingService ping = _fixture.Channel.CreateProxy<IPingService>(ServiceUid.PingService);
+            Guid value = Guid.NewGuid();
+            Assert.Equal(value, ping.Ping(value));
+        }
+
+        [Fact]
+        public void PropertiesKeepTheirRanges()
+        {
+            IPingService ping = _fixture.Channel.CreateProxy<IPingService>(ServiceUid.PingService);
+            ping.PingPeriod = TimeSpan.FromMinutes(2);
+            Assert.Equal(TimeSpan.FromMinutes(2), ping.PingPeriod);
+            ping.FaultCounter = 5;
+            Assert.Equal(5, ping.FaultCounter);
+
+            ResultCodeException ex = Assert.Throws<ResultCodeException>(() => ping.PingPeriod = TimeSpan.FromSeconds(1));
+            Assert.Equal(Results.PropertyValueOutOfRange, ex.ResultCode);
+            Assert.Equal("Property value is out of range.", ex.Message);
+            Assert.Throws<ResultCodeException>(() => ping.FaultCounter = 101);
+            Assert.Equal(TimeSpan.FromMinutes(2), ping.PingPeriod);
+        }
+
+        [Fact]
+        public void AsynchronousCallsEndWithTheirResults()
+        {
+            IAsyncPingService ping = _fixture.Channel.CreateProxy<IAsyncPingService>(ServiceUid.PingService);
+            Guid value = Guid.NewGuid();
+            ManualResetEvent called = new ManualResetEvent(false);
+            IAsyncResult result = ping.BeginPing(value, r => called.Set(), "state");
+            Assert.Equal(value, ping.EndPing(result));
+            Assert.True(called.WaitOne(10000));
+            Assert.Equal("state", result.AsyncState);
+
+            ping.EndSetFaultCounter(ping.BeginSetFaultCounter(7, null, null));
+            Assert.Equal(7, ping.EndGetFaultCounter(ping.BeginGetFaultCounter(null, null)));
+            Assert.Throws<ResultCodeException>(() => ping.EndSetPingPeriod(ping.BeginSetPingPeriod(TimeSpan.Zero, null, null)));
+        }
+
+        [Fact]
+        public void ArgumentsErrorsAndOneWayCallsCrossTheConnection()
+        {
+            ICalculator calculator = _fixture.Channel.CreateProxy<ICalculator>(typeof(CalculatorService).GUID);
+            int remainder;
+            Assert.Equal(3, calculator.Divide(17, 5, out remainder));
+            Assert.Equal(2, remainder);
+            int value = 21;
+            calculator.Double(ref value);
+            Assert.Equal(42, value);
+
+            NetworkException ex = Assert.Throws<NetworkException>(() => calculator.Divide(1, 0, out remainder));
+            Assert.StartsWith("System.DivideByZeroException, ", ex.Message);
+
+            calculator.Record("one way");
+            string recorded;
+            Assert.True(CalculatorService.Recorded.TryTake(out recorded, 10000));
+            Assert.Equal("one way", recorded);
+        }
+    }
+
+    public class PingServiceTests
+    {
+        [Fact]
+        public void PingRequestedComesAndASilentSessionIsClosed()
+        {
+            using (HostFixture fixture = new HostFixture())
+            {
+                IPingService ping = fixture.Channel.CreateProxy<IPingService>(ServiceUid.PingService);
+                ManualResetEvent requested = new ManualResetEvent(false), closed = new ManualResetEvent(false);
+                ping.PingRequested += (sender, e) => requested.Set();
+                fixture.Channel.Faulted += (sender, e) => closed.Set();
+                ping.FaultCounter = 1;
+                ping.PingPeriod = TimeSpan.FromSeconds(15);
+
+                // The first silent period raises the event, the second closes the session.
+                Assert.True(requested.WaitOne(TimeSpan.FromSeconds(25)));
+                Assert.False(closed.WaitOne(0));
+                Assert.True(closed.WaitOne(TimeSpan.FromSeconds(25)));
+            }
+        }
+    }
+}
