@@ -27,7 +27,7 @@ namespace ProxyTool
         /// </summary>
         private static Regex typeRegex = new Regex(@"(?<=((/|-)type:\s*))((""(proxy|adapter)"")|(proxy|adapter(?=\s*)))");
         private static Regex classRegex = new Regex(@"(?<=((/|-)class:\s*))((""[\w\s\d\x2e\\:]+"")|([\w\d\x2e\\:]+(?=\s*)))");
-        private static Regex helpRegex = new Regex(@"(?<=((/|-)(help|h)\s*))((""[\w\s\d\x2e\\:]+"")|([\w\d\x2e\\:]+(?=\s*)))");
+        private static Regex helpRegex = new Regex(@"(?<=(\s(/|-)(help|h)\s*))((""[\w\s\d\x2e\\:]+"")|([\w\d\x2e\\:]+(?=\s*)))");
 
         static void Main(string[] args)
         {

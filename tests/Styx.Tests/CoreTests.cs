@@ -160,12 +160,14 @@ namespace Styx.Tests
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
             using (Process process = Process.Start(info))
             {
                 process.StandardInput.Close();
+                System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
-                return output;
+                return output + error.Result;
             }
         }
     }

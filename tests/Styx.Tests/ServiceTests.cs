@@ -46,6 +46,22 @@ namespace Styx.Tests
         }
     }
 
+    [NetworkAccessible]
+    [Guid("0F6B3D28-8C1E-4A57-9E02-B4D7A1C63E95")]
+    public interface IEcho
+    {
+        string Echo(string text);
+    }
+
+    [Guid("E2A7C940-3B5D-4F18-86C1-9D0F2B4E7A36")]
+    public class EchoService : IEcho
+    {
+        public string Echo(string text)
+        {
+            return text;
+        }
+    }
+
     /// <summary>
     /// A ServiceHost configured as in server.xml, serving PingService and CalculatorService on a
     /// TcpHost behind stunnel, and a ProxyChannel that reaches it through SslChannelFactory.
@@ -66,7 +82,8 @@ namespace Styx.Tests
                 "<protocolFactory type='Styx.Tools.ServiceHost.ChannelProtocolFactory, ServiceHost' /></host>" +
                 "<services><service type='Styx.Net.Services.PingService, Styx.Net.Services'><interfaces>" +
                 "<interface type='Styx.Net.Services.IPingService, Styx.Net.Services' /><interface type='Styx.Net.Services.IAsyncPingService, Styx.Net.Services' />" +
-                "</interfaces></service><service type='Styx.Tests.CalculatorService, Styx.Tests' /></services></object>"));
+                "</interfaces></service><service type='Styx.Tests.CalculatorService, Styx.Tests' />" +
+                "<service type='Styx.Tests.EchoService, Styx.Tests' /></services></object>"));
             Host.Start();
             _stunnel = Tls.Tunnel(port, out tlsPort);
             Channel = (ProxyChannel)ConfigurationManager.CreateObject(Xml.Parse(

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Xml;
-using System.Xml.Xsl;
 using Xunit;
 using TestingAssert = Styx.Testing.Assert;
 
@@ -90,12 +89,15 @@ namespace Styx.Tests
             Assert.Equal(1, exitCode);
             Assert.True(File.Exists(Path.Combine(dir, "Styles", "Symbol-Check.png")));
 
-            XslCompiledTransform xsl = new XslCompiledTransform();
-            xsl.Load(Path.Combine(dir, "Styles", "TestLog.xsl"));
-            StringWriter html = new StringWriter();
-            xsl.Transform(Path.Combine(dir, "Results.xml"), null, html);
-            Assert.Contains("CountIsFour", html.ToString());
-            Assert.Contains("The list should hold four numbers.", html.ToString());
+            ProcessStartInfo xsltproc = new ProcessStartInfo("xsltproc", "Results.xml") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(xsltproc))
+            {
+                string html = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                Assert.Contains("CountIsFour", html);
+                Assert.Contains("The list should hold four numbers.", html);
+            }
 
             Tool(dir, "/assembly:SampleTests.dll /create /output:Selection.xml", out exitCode);
             XmlDocument selection = new XmlDocument();
