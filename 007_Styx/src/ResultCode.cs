@@ -94,16 +94,6 @@ namespace Styx
             return new ResultCode(resultsClass.GUID, FailureBit | (uint)code);
         }
 
-        public Guid ResultsClass
-        {
-            get { return _resultsClass; }
-        }
-
-        public uint Code
-        {
-            get { return _code; }
-        }
-
         public bool IsFailed
         {
             get { return (_code & FailureBit) != 0; }
@@ -158,11 +148,6 @@ namespace Styx
         public static bool operator !=(ResultCode left, ResultCode right)
         {
             return !left.Equals(right);
-        }
-
-        public override string ToString()
-        {
-            return string.Format("0x{0:X8}: {1}", _code, Message);
         }
 
         #region ISerializable Members

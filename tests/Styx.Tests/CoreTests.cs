@@ -277,7 +277,6 @@ namespace Styx.Tests
             ResultCodeException ex = new ResultCodeException(Results.PropertyValueOutOfRange);
             Assert.Equal("Property value is out of range.", ex.Message);
             Assert.True(ex.ResultCode.IsFailed);
-            Assert.Equal(typeof(Results).GUID, ex.ResultCode.ResultsClass);
 
             ResultCode copy = Serialize.ValueFromArray<ResultCode>(Serialize.ValueToArray<ResultCode>(Results.PropertyValueOutOfRange));
             Assert.True(copy == Results.PropertyValueOutOfRange);
