@@ -33,7 +33,7 @@ namespace Styx.Data
         /// their own local transaction.
         /// </summary>
         [ThreadStatic()]
-        private static StyxTransaction _transaction;
+        internal static StyxTransaction _transaction;
 
         #region Constructors
         public MsSqlDataProvider()
@@ -62,7 +62,7 @@ namespace Styx.Data
             {
                 throw new Exception(Resources.Msg_ConnectionStringIsNotDefined);
             }
-            string name = providerNode.Attributes["name"].Value;
+            string name = providerNode.Attributes["name"]?.Value;
             if (string.IsNullOrEmpty(name))
             {
                 throw new Exception(Resources.Msg_InstanceNameIsNotDefined);
@@ -590,7 +590,7 @@ namespace Styx.Data
 
         /// <summary>
         /// Stores the new scope for the current thread, so every later call on that thread enlists
-        /// in it until it is replaced; the previous value is overwritten without being disposed.
+        /// in it until it is replaced or disposed; the previous value is overwritten without being disposed.
         /// </summary>
         public StyxTransaction BeginTransaction()
         {

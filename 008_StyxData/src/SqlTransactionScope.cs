@@ -30,6 +30,10 @@ namespace Styx.Data
                 _transactionScope.Dispose();
                 _transactionScope = null;
             }
+            if (MsSqlDataProvider._transaction == this)
+            {
+                MsSqlDataProvider._transaction = null;
+            }
         }
         public override void Commit()
         {

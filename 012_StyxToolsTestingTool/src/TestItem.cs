@@ -137,6 +137,7 @@ namespace Styx.Tools.TestingTool
                     if (_exception != null)
                     {
                         _exception = _exception.InnerException ?? _exception;
+                        _class.DestroyObject();
                         return;
                     }
                     wasCreated = true;

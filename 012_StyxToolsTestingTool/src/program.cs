@@ -41,14 +41,14 @@ namespace Styx.Tools.TestingTool
 
             // The help switch wins over everything else and returns at once, leaving the other
             // fields at their defaults.
-            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"(/|-)help");
+            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"\s(/|-)help\b");
             System.Text.RegularExpressions.Match match = regex.Match(lowerCommandLine);
             if (match.Success)
             {
                 args.IsHelpNeeded = true;
                 return args;
             }
-            regex = new System.Text.RegularExpressions.Regex(@"(/|-)create");
+            regex = new System.Text.RegularExpressions.Regex(@"\s(/|-)create\b");
             match = regex.Match(lowerCommandLine);
             if (match.Success)
             {

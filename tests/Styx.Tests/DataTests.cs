@@ -109,18 +109,33 @@ namespace Styx.Tests
 
             Exception config = Assert.Throws<Exception>(() => new MsSqlDataProvider(Xml.Parse("<provider name='x' />")));
             Assert.Equal("Connection string is not defined.", config.Message);
+            Exception unnamed = Assert.Throws<Exception>(() => new MsSqlDataProvider(Xml.Parse("<provider><connectionString /></provider>")));
+            Assert.Equal("Data provider instance name is not defined.", unnamed.Message);
         }
 
         [Fact]
         public void TransactionScopeDecidesTheCommit()
         {
-            // BeginTransaction leaves its scope set on the thread, so it runs on one of its own.
+            using (MySqlConnection connection = new MySqlConnection(Db.ConnectionString))
+            {
+                connection.Open();
+                new MySqlCommand("CREATE OR REPLACE PROCEDURE Styx_Test_AddThenFail(IN Id INT, OUT ResultCode INT, OUT ResultCodeClass CHAR(36)) " +
+                    "BEGIN INSERT INTO Styx_LogSeverities (Id, Name) VALUES (Id, 'Failed'); SET ResultCode = -2147483647, ResultCodeClass = NULL; END", connection).ExecuteNonQuery();
+            }
+            // BeginTransaction sets its scope on the thread, so it runs on one of its own.
             Exception failure = null;
             Thread worker = new Thread(() =>
             {
                 try
                 {
                     MsSqlDataProvider provider = Db.Provider();
+                    // Without a scope each call runs in a local transaction that a failed result code rolls back.
+                    Action addThenFail = () =>
+                    {
+                        Assert.Throws<ResultCodeException>(() => provider.Execute("Test_AddThenFail", Db.Severity(102)));
+                        Assert.False(Db.HasSeverity(provider, 102));
+                    };
+                    addThenFail();
                     using (provider.BeginTransaction())
                     {
                         provider.Execute("LogSeverity_UpdateSeverity", Db.Severity(101, "Rolled back"));
@@ -134,6 +149,7 @@ namespace Styx.Tests
                     }
                     Assert.True(Db.HasSeverity(provider, 101));
                     provider.Execute("LogSeverity_Delete", Db.Severity(101));
+                    addThenFail();
                 }
                 catch (Exception e)
                 {

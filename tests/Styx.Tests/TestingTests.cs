@@ -44,6 +44,9 @@ namespace Styx.Tests.Fixtures
 
         [Styx.Testing.TestMethod]
         public void Never() { }
+
+        [Styx.Testing.TestMethod]
+        public void NeverEither() { }
     }
 }
 
@@ -139,8 +142,9 @@ namespace Styx.Tests
             report.Load(Path.Combine(dir, "Fixtures.xml"));
             Assert.Equal("failed", report.SelectSingleNode("/log/packet[summary/name='BrokenConstructorFixture']/summary/result").InnerText);
             Assert.Equal("no instance", report.SelectSingleNode("/log/packet[summary/name='BrokenConstructorFixture']/test/detailes/exception/message").InnerText);
-            Assert.Equal("no setup", report.SelectSingleNode("/log/packet[summary/name='BrokenInitializeFixture']/test/detailes/exception/message").InnerText);
-            Assert.Equal("4", report.SelectSingleNode("/log/summary/failed").InnerText);
+            foreach (XmlNode message in report.SelectNodes("/log/packet[summary/name='BrokenInitializeFixture']/test/detailes/exception/message"))
+                Assert.Equal("no setup", message.InnerText);
+            Assert.Equal("5", report.SelectSingleNode("/log/summary/failed").InnerText);
             string start = report.SelectSingleNode("/log/summary/starttime").InnerText;
             Assert.InRange(int.Parse(start.Substring(11, 2)), 13, 23);
         }
