@@ -45,9 +45,6 @@ namespace PingClient
             }
             finally
             {
-                // Closed first: disposing an open channel would unsubscribe its proxies' events
-                // through the disposed channel.
-                channel.Close();
                 channel.Dispose();
             }
         }

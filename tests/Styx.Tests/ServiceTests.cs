@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Styx.Configuration;
 using Styx.Net;
 using Styx.Net.Channels;
+using Styx.Net.Hosts;
 using Styx.Net.Services;
 using Xunit;
 
@@ -62,6 +65,42 @@ namespace Styx.Tests
         }
     }
 
+    public delegate int AskHandler(object sender, int x);
+    public delegate void QueryHandler(object sender, int q, out int answer);
+    public delegate int AdjustHandler(object sender, int a, [In, Out] ref int b);
+    public delegate void TwiceHandler(object sender, ref int value, out int before);
+
+    [NetworkAccessible]
+    [Guid("3E8A5C17-6B2D-4F90-A1C4-7D5E9B0F2A68")]
+    public interface IQuestions
+    {
+        event AskHandler Ask;
+        event QueryHandler Query;
+        event AdjustHandler Adjust;
+        [ParallelCall]
+        event TwiceHandler Twice;
+    }
+
+    [NetworkService(InstanceType = InstanceType.Single)]
+    [Guid("B71F4E0A-92C6-4D3B-8E5A-0C6D2F9A1B84")]
+    public class QuestionService : IQuestions
+    {
+        public static QuestionService Instance;
+
+        public QuestionService() { Instance = this; }
+
+        public event AskHandler Ask;
+        public event QueryHandler Query;
+        public event AdjustHandler Adjust;
+        public event TwiceHandler Twice;
+
+        public bool IsAskHooked { get { return Ask != null; } }
+        public int RaiseAsk(int x) { return Ask(this, x); }
+        public void RaiseQuery(int q, out int answer) { Query(this, q, out answer); }
+        public int RaiseAdjust(int a, ref int b) { return Adjust(this, a, ref b); }
+        public void RaiseTwice(ref int value, out int before) { Twice(this, ref value, out before); }
+    }
+
     /// <summary>
     /// A ServiceHost configured as in server.xml, serving PingService and CalculatorService on a
     /// TcpHost behind stunnel, and a ProxyChannel that reaches it through SslChannelFactory.
@@ -83,7 +122,7 @@ namespace Styx.Tests
                 "<services><service type='Styx.Net.Services.PingService, Styx.Net.Services'><interfaces>" +
                 "<interface type='Styx.Net.Services.IPingService, Styx.Net.Services' /><interface type='Styx.Net.Services.IAsyncPingService, Styx.Net.Services' />" +
                 "</interfaces></service><service type='Styx.Tests.CalculatorService, Styx.Tests' />" +
-                "<service type='Styx.Tests.EchoService, Styx.Tests' /></services></object>"));
+                "<service type='Styx.Tests.EchoService, Styx.Tests' /><service type='Styx.Tests.QuestionService, Styx.Tests' /></services></object>"));
             Host.Start();
             _stunnel = Tls.Tunnel(port, out tlsPort);
             Channel = (ProxyChannel)ConfigurationManager.CreateObject(Xml.Parse(
@@ -95,7 +134,6 @@ namespace Styx.Tests
 
         public void Dispose()
         {
-            Channel.Close();
             Channel.Dispose();
             Host.Stop();
             Host.Dispose();
@@ -170,6 +208,65 @@ namespace Styx.Tests
             string recorded;
             Assert.True(CalculatorService.Recorded.TryTake(out recorded, 10000));
             Assert.Equal("one way", recorded);
+        }
+
+        [Fact]
+        public void AnUnreadablePacketClosesTheSession()
+        {
+            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            socket.Connect("127.0.0.1", ((TcpHost)_fixture.Host.Host).Port);
+            TcpChannel client = new TcpChannel(socket, new StyxChannelProtocol());
+            client.Open();
+            client.Send(new Packet(BitConverter.GetBytes(99)));
+            IAsyncResult closed = client.BeginReceive(null, null);
+            Assert.True(closed.AsyncWaitHandle.WaitOne(10000));
+            Assert.Throws<IOException>(() => client.EndReceive(closed));
+        }
+    }
+
+    public class EventTests
+    {
+        [Fact]
+        public void EventsReturnOutAndRefValuesAcrossTheConnection()
+        {
+            HostFixture fixture = new HostFixture();
+            IQuestions questions = fixture.Channel.CreateProxy<IQuestions>(typeof(QuestionService).GUID);
+            AskHandler ask = (sender, x) => x * 10;
+            questions.Ask += ask;
+            questions.Query += (object sender, int q, out int reply) => reply = q * 3;
+            questions.Adjust += (object sender, int x, ref int y) => { y += 50; return x + y; };
+            questions.Twice += (object sender, ref int v, out int old) => { old = v; v *= 2; };
+            QuestionService service = QuestionService.Instance;
+
+            Assert.Equal(30, service.RaiseAsk(3));
+            int answer, b = 20, value = 21, before;
+            service.RaiseQuery(4, out answer);
+            Assert.Equal(12, answer);
+            using (NetworkEventContext context = new NetworkEventContext())
+            {
+                Assert.Equal(75, service.RaiseAdjust(5, ref b));
+                Assert.Equal(70, b);
+                EventData data = Assert.Single(context.EventData.Values);
+                Assert.Equal(70, data.Args["b"]);
+                Assert.Equal(75, data.Return);
+            }
+            using (NetworkEventContext context = new NetworkEventContext())
+            {
+                service.RaiseTwice(ref value, out before);
+                Assert.Equal(42, value);
+                Assert.Equal(21, before);
+                Assert.Equal(42, Assert.Single(context.EventData.Values).Args["value"]);
+            }
+
+            questions.Ask -= ask;
+            Assert.False(service.IsAskHooked);
+
+            // Disposing the open channel unsubscribes the other events and closes the connection.
+            ManualResetEvent disconnected = new ManualResetEvent(false);
+            fixture.Host.Host.Disconnected += (sender, e) => disconnected.Set();
+            fixture.Dispose();
+            Assert.True(disconnected.WaitOne(10000));
+            Assert.Throws<NullReferenceException>(() => service.RaiseQuery(4, out answer));
         }
     }
 

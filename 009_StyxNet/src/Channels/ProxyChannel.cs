@@ -242,30 +242,8 @@ namespace Styx.Net.Channels
         /// </summary>
         public void Dispose()
         {
-            // Marks the object disposed, stops any reopen, disposes cached proxies and then tears
-            // down the channel, in that order.
-            lock (_lock)
-            {
-                CheckDisposed();
-                // The flag is set under the lock before any cleanup, so every later checked call
-                // throws ObjectDisposedException, including a second Dispose.
-                _isDisposed = true;
-            }
-            //Закрываем события
-            if (_exitEvent != null)
-            {
-                _exitEvent.Set();
-                if (_waitEvent != null)
-                {
-                    // Same bounded wait as in CloseChannel, but the events are then closed for
-                    // good, which makes any later ReopenChannel return early.
-                    _waitEvent.WaitOne(TimeSpan.FromSeconds(_reopenInterval.TotalSeconds * 2.0), false);
-                    _waitEvent.Close();
-                    _waitEvent = null;
-                }
-                _exitEvent.Close();
-                _exitEvent = null;
-            }
+            // Disposes cached proxies while the channel still serves their unsubscribes, then marks
+            // the object disposed, stops any reopen and tears down the channel, in that order.
             //Обнулить прокси
             lock (_proxies)
             {
@@ -282,6 +260,28 @@ namespace Styx.Net.Channels
                     }
                 }
                 _proxies.Clear();
+            }
+            lock (_lock)
+            {
+                CheckDisposed();
+                // The flag is set under the lock before the channel's cleanup, so every later
+                // checked call throws ObjectDisposedException, including a second Dispose.
+                _isDisposed = true;
+            }
+            //Закрываем события
+            if (_exitEvent != null)
+            {
+                _exitEvent.Set();
+                if (_waitEvent != null)
+                {
+                    // Same bounded wait as in CloseChannel, but the events are then closed for
+                    // good, which makes any later ReopenChannel return early.
+                    _waitEvent.WaitOne(TimeSpan.FromSeconds(_reopenInterval.TotalSeconds * 2.0), false);
+                    _waitEvent.Close();
+                    _waitEvent = null;
+                }
+                _exitEvent.Close();
+                _exitEvent = null;
             }
 
             DestroyPrimaryChannel();

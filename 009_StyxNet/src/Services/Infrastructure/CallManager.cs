@@ -248,13 +248,7 @@ namespace Styx.Net.Services.Infrastructure
 
         public byte[] RaiseEvent(Guid serviceId, Guid interfaceId, Int32 eventId, bool oneWay, List<byte[]> args)
         {
-            IAsyncResult asyncResult = BeginRaiseEvent(serviceId, interfaceId, eventId, oneWay, args, null, null);
-            MethodResult result = EndCall<MethodResult>(asyncResult);
-            if (result == null)
-                return new byte[0];
-            args.Clear();
-            args.AddRange(result.Args);
-            return result.Result;
+            return EndRaiseEvent(BeginRaiseEvent(serviceId, interfaceId, eventId, oneWay, args, null, null));
         }
 
         public IAsyncResult BeginRaiseEvent(Guid serviceId, Guid interfaceId, Int32 eventId, bool oneWay, List<byte[]> args, AsyncCallback callback, object state)
@@ -264,10 +258,18 @@ namespace Styx.Net.Services.Infrastructure
             return BeginCall(raise, callback, state);
         }
 
+        /// <summary>
+        /// Returns the event's result; the raised arguments get the values the other side returned.
+        /// </summary>
         public byte[] EndRaiseEvent(IAsyncResult asyncResult)
         {
+            List<byte[]> args = ((EventRaise)((AsyncResult<CallManager, Operation>)asyncResult).Data.Request).Args;
             MethodResult result = EndCall<MethodResult>(asyncResult);
-            return result == null ? new byte[0] : result.Result;
+            if (result == null)
+                return new byte[0];
+            args.Clear();
+            args.AddRange(result.Args);
+            return result.Result;
         }
 
         public Guid? GetInterfaceUid(Type type, object instance)
@@ -430,9 +432,10 @@ namespace Styx.Net.Services.Infrastructure
         private void Received(IAsyncResult asyncResult)
         {
             NetObject message;
+            IPacket packet = null;
             try
             {
-                IPacket packet = _queue.EndReceive(asyncResult);
+                packet = _queue.EndReceive(asyncResult);
                 MemoryStream stream = new MemoryStream(packet.Data);
                 using (CreateSerializationScope())
                 {
@@ -442,8 +445,11 @@ namespace Styx.Net.Services.Infrastructure
             }
             catch (Exception ex)
             {
-                // The channel has ended; its Closed or Faulted event fails the waiting calls.
+                // Either the channel has ended, and its Closed or Faulted event fails the waiting
+                // calls, or a packet could not be read, and the channel is closed.
                 _logger.Write(Severity.Debug, Category.Channel, ex.Message, ex.ToString());
+                if (packet != null)
+                    _queue.Close();
                 return;
             }
 

@@ -13,7 +13,7 @@ namespace Styx.Net.Services.Infrastructure
     {
         private readonly Guid _interfaceId;
         private readonly IEventManager _eventManager;
-        private readonly List<int> _hookedEvents = new List<int>();
+        private readonly Dictionary<int, List<ISession>> _hookedEvents = new Dictionary<int, List<ISession>>();
 
         protected InterfaceAdapter(Guid interfaceId, IEventManager eventManager)
         {
@@ -111,21 +111,32 @@ namespace Styx.Net.Services.Infrastructure
             int eventId = CallingContext.Current.Index;
             lock (_hookedEvents)
             {
-                if (!_hookedEvents.Contains(eventId))
+                if (!_hookedEvents.ContainsKey(eventId))
                 {
                     AttachEvent(eventId);
-                    _hookedEvents.Add(eventId);
+                    _hookedEvents.Add(eventId, new List<ISession>());
                 }
+                if (!_hookedEvents[eventId].Contains(CallingContext.Current.Session))
+                    _hookedEvents[eventId].Add(CallingContext.Current.Session);
             }
             _eventManager.AttachEvent();
         }
 
         /// <summary>
-        /// Unsubscribes the calling session; the hook stays for the other sessions.
+        /// Unsubscribes the calling session; the instance's event is unhooked with the last one.
         /// </summary>
         void ICallTarget.DetachEvent()
         {
+            int eventId = CallingContext.Current.Index;
             _eventManager.DetachEvent();
+            lock (_hookedEvents)
+            {
+                if (_hookedEvents.ContainsKey(eventId) && _hookedEvents[eventId].Remove(CallingContext.Current.Session) && _hookedEvents[eventId].Count == 0)
+                {
+                    DetachEvent(eventId);
+                    _hookedEvents.Remove(eventId);
+                }
+            }
         }
 
         #endregion

@@ -1012,7 +1012,7 @@ namespace Styx.Net.Services.Infrastructure
           // delegate cannot be created from it.
           if ( param.ParameterType.IsByRef && param.IsOut && param.IsIn == false )
             parDecl.Direction = FieldDirection.Out;
-          else if ( param.ParameterType.IsByRef && param.IsOut && param.IsIn )
+          else if ( param.ParameterType.IsByRef )
             parDecl.Direction = FieldDirection.Ref;
           else
             parDecl.Direction = FieldDirection.In;
@@ -1029,14 +1029,18 @@ namespace Styx.Net.Services.Infrastructure
           if ( ( direction & ArgumentDirection.In ) != 0 )
             eventMethod.Statements.Add( new CodeMethodInvokeExpression( new CodeVariableReferenceExpression( "__args" ), "Add",
                                                                         new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueToArray", new CodeTypeReference( argType ) ), new CodeArgumentReferenceExpression( param.Name ) ) ) );
+          else
+            // An out-only argument keeps its slot with an empty entry, so every argument but the
+            // sender has its position on the wire and in the reply.
+            eventMethod.Statements.Add( new CodeMethodInvokeExpression( new CodeVariableReferenceExpression( "__args" ), "Add", new CodeArrayCreateExpression( typeof( byte ), 0 ) ) );
         }
 
-        // eventId is advanced here, while emitting the call to RaiseEvent, so the code that
-        // follows sees the next id.
+        // eventId is advanced at the end of the loop, so the SaveEventData branch below keys the
+        // same id as RaiseEvent.
         if ( returnType != typeof( void ) )
-          eventMethod.Statements.Add( new CodeVariableDeclarationStatement( typeof( byte[] ), "__ret", new CodeMethodInvokeExpression( new CodeBaseReferenceExpression(), "RaiseEvent", new CodePrimitiveExpression( eventId++ ), new CodePrimitiveExpression( isOneWay ), new CodePrimitiveExpression( isParallel ), new CodeVariableReferenceExpression( "__args" ) ) ) );
+          eventMethod.Statements.Add( new CodeVariableDeclarationStatement( typeof( byte[] ), "__ret", new CodeMethodInvokeExpression( new CodeBaseReferenceExpression(), "RaiseEvent", new CodePrimitiveExpression( eventId ), new CodePrimitiveExpression( isOneWay ), new CodePrimitiveExpression( isParallel ), new CodeVariableReferenceExpression( "__args" ) ) ) );
         else
-          eventMethod.Statements.Add( new CodeMethodInvokeExpression( new CodeBaseReferenceExpression(), "RaiseEvent", new CodePrimitiveExpression( eventId++ ), new CodePrimitiveExpression( isOneWay ), new CodePrimitiveExpression( isParallel ), new CodeVariableReferenceExpression( "__args" ) ) );
+          eventMethod.Statements.Add( new CodeMethodInvokeExpression( new CodeBaseReferenceExpression(), "RaiseEvent", new CodePrimitiveExpression( eventId ), new CodePrimitiveExpression( isOneWay ), new CodePrimitiveExpression( isParallel ), new CodeVariableReferenceExpression( "__args" ) ) );
 
         // Only events that expect a reply get a SaveEventData branch, which turns the raw reply
         // into an EventData stored for the session.
@@ -1053,8 +1057,8 @@ namespace Styx.Net.Services.Infrastructure
 
           condition.TrueStatements.Add( eventData );
 
-          // The reply entries are read in the order the Out parameters appear, with sender
-          // skipped.
+          // The reply holds an entry for every argument but the sender, at the argument's
+          // position; the Out ones are read from it.
           Int32 argIndex = 0;
 
           ParameterInfo[] pars = eventInfo.EventHandlerType.GetMethod( "Invoke" ).GetParameters();
@@ -1078,11 +1082,12 @@ namespace Styx.Net.Services.Infrastructure
               // place through the two-argument ValueFromArray; a by-value string cannot be
               // changed, so nothing is emitted for it.
               if ( param.ParameterType.IsByRef )
-                eventMethod.Statements.Add( new CodeAssignStatement( new CodeArgumentReferenceExpression( param.Name ), new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueFromArray", new CodeTypeReference( argType ) ), new CodeIndexerExpression( new CodeVariableReferenceExpression( "__args" ), new CodePrimitiveExpression( argIndex++ ) ) ) ) );
+                eventMethod.Statements.Add( new CodeAssignStatement( new CodeArgumentReferenceExpression( param.Name ), new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueFromArray", new CodeTypeReference( argType ) ), new CodeIndexerExpression( new CodeVariableReferenceExpression( "__args" ), new CodePrimitiveExpression( argIndex ) ) ) ) );
               else
                 if ( param.ParameterType.IsClass && param.ParameterType != typeof( String ) )
-                  eventMethod.Statements.Add( new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueFromArray", new CodeTypeReference( argType ) ), new CodeIndexerExpression( new CodeVariableReferenceExpression( "__args" ), new CodePrimitiveExpression( argIndex++ ) ), new CodeArgumentReferenceExpression( param.Name ) ) );
+                  eventMethod.Statements.Add( new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueFromArray", new CodeTypeReference( argType ) ), new CodeIndexerExpression( new CodeVariableReferenceExpression( "__args" ), new CodePrimitiveExpression( argIndex ) ), new CodeArgumentReferenceExpression( param.Name ) ) );
             }
+            argIndex++;
           }
 
           if ( returnType != typeof( void ) )
@@ -1091,6 +1096,7 @@ namespace Styx.Net.Services.Infrastructure
           condition.TrueStatements.Add( new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodePropertyReferenceExpression( new CodePropertyReferenceExpression( new CodeTypeReferenceExpression( typeof( NetworkEventContext ) ), "Current" ), "EventData" ), "Add" ),
                                                                         new CodeArgumentReferenceExpression( "__session" ), 
                                                                         new CodeVariableReferenceExpression( "eventData" ) ) );
+          condition.TrueStatements.Add( new CodeMethodReturnStatement( ) );
         }
 
         // The handler returns the deserialized reply value when the delegate has a return type.
@@ -1098,6 +1104,7 @@ namespace Styx.Net.Services.Infrastructure
           eventMethod.Statements.Add( new CodeMethodReturnStatement( new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueFromArray", new CodeTypeReference( returnType ) ), new CodeVariableReferenceExpression( "__ret" ) ) ) );
 
         codeClass.Members.Add( eventMethod );
+        eventId++;
       }
 
       attachEventMethod.Statements.Add( new CodeMethodInvokeExpression( new CodeBaseReferenceExpression(), "AttachEvent", new CodeArgumentReferenceExpression( "__eventId" ) ) );
@@ -1310,12 +1317,15 @@ namespace Styx.Net.Services.Infrastructure
             parDecl.Type = new CodeTypeReference( argType );
             parDecl.Name = param.Name;
 
-            // An out-only argument is declared without a value and no message slot is consumed,
-            // since the raiser sent none.
+            // An out-only argument is declared without a value; its message slot holds no value
+            // and is skipped.
             if ( param.ParameterType.IsByRef && param.IsOut && param.IsIn == false )
+            {
               invoke.Parameters.Add( new CodeDirectionExpression( FieldDirection.Out, new CodeVariableReferenceExpression( parDecl.Name ) ) );
+              inputArgsCount++;
+            }
             else
-              if ( param.ParameterType.IsByRef && param.IsOut && param.IsIn )
+              if ( param.ParameterType.IsByRef )
               {
                 parDecl.InitExpression = new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueFromArray", new CodeTypeReference( argType ) ),
                                                                          new CodeArrayIndexerExpression( new CodeArgumentReferenceExpression( "__parameters" ), new CodePrimitiveExpression( inputArgsCount++ ) ) );
@@ -1368,16 +1378,14 @@ namespace Styx.Net.Services.Infrastructure
               eventCondition.TrueStatements.Add( new CodeAssignStatement( new CodeArrayIndexerExpression( new CodeArgumentReferenceExpression( "__parameters" ), new CodePrimitiveExpression( inputArgsCount++ ) ),
                                                                           new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueToArray", new CodeTypeReference( argType ) ),
                                                                                                           new CodeVariableReferenceExpression( param.Name ) ) ) );
-
-
-              // The return statement is emitted inside the loop, right after the first Out
-              // argument is written. Any later Out arguments therefore come after a return.
-              if ( returnType != typeof( void ) )
-                eventCondition.TrueStatements.Add( new CodeMethodReturnStatement( new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueToArray", new CodeTypeReference( returnType ) ), new CodeVariableReferenceExpression( "__ret" ) ) ) );
-              else
-                eventCondition.TrueStatements.Add( new CodeMethodReturnStatement( new CodeArrayCreateExpression( new CodeTypeReference( typeof( byte ) ), new CodePrimitiveExpression( 0 ) ) ) );
             }
           }
+
+          // The return statement follows the loop, once every Out argument is written.
+          if ( returnType != typeof( void ) )
+            eventCondition.TrueStatements.Add( new CodeMethodReturnStatement( new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeTypeReferenceExpression( typeof( Serialize ) ), "ValueToArray", new CodeTypeReference( returnType ) ), new CodeVariableReferenceExpression( "__ret" ) ) ) );
+          else
+            eventCondition.TrueStatements.Add( new CodeMethodReturnStatement( new CodeArrayCreateExpression( new CodeTypeReference( typeof( byte ) ), new CodePrimitiveExpression( 0 ) ) ) );
         }
 
         // Reached when the event matched but nothing is subscribed.

@@ -246,13 +246,13 @@ namespace Styx.Net.Services.Infrastructure
                                 eventSaver.SaveEventData(state.Session, eventId, data, state.Args);
                             }
 
-                            // Arguments a session returns replace the caller's arguments only
-                            // where both the sent and the returned entry are non-empty. Because
-                            // each later session copies args afresh, it receives the values
-                            // written back by earlier sessions.
+                            // Arguments a session returns replace the caller's arguments
+                            // where the returned entry is non-empty, which includes out-only
+                            // arguments sent empty. Because each later session copies args
+                            // afresh, it receives the values written back by earlier sessions.
                             for (int i = 0; i < args.Count; i++)
                             {
-                                if ((args[i].Length > 0) && (state.Args[i].Length > 0))
+                                if (state.Args[i].Length > 0)
                                 {
                                     args[i] = state.Args[i];
                                 }
@@ -276,6 +276,16 @@ namespace Styx.Net.Services.Infrastructure
                     if (NetworkEventContext.Current != null)
                     {
                         eventSaver.SaveEventData(state.Session, eventId, data, state.Args);
+                    }
+
+                    // Returned arguments are written back as in a sequential raise, so args ends
+                    // with the last successful reply's values.
+                    for (int i = 0; i < args.Count; i++)
+                    {
+                        if (state.Args[i].Length > 0)
+                        {
+                            args[i] = state.Args[i];
+                        }
                     }
                 }
                 catch (Exception ex)
