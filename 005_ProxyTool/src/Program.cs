@@ -14,13 +14,13 @@ namespace ProxyTool
         /// <summary>
         /// Options are matched against the raw Environment.CommandLine, not args, so a quoted value
         /// may hold spaces. The lookbehind skips the switch and any whitespace after the colon. An
-        /// unquoted value ends at the first whitespace. Only the first occurrence of each switch is
-        /// used.
+        /// unquoted value ends at the first whitespace. File names may hold '/' and '-'. Only the
+        /// first occurrence of each switch is used.
         /// </summary>
-        private static Regex assemblyRegex = new Regex(@"(?<=((/|-)assembly:\s*))((""[\w\s\d\x2e\\:]+"")|([\w\d\x2e\\:]+(?=\s*)))");
+        private static Regex assemblyRegex = new Regex(@"(?<=((/|-)assembly:\s*))((""[\w\s\d\x2e\\:/-]+"")|([\w\d\x2e\\:/-]+(?=\s*)))");
         private static Regex interfaceRegex = new Regex(@"(?<=((/|-)interface:\s*))((""[\w\s\d\x2e\\:]+"")|([\w\d\x2e\\:]+(?=\s*)))");
         private static Regex namespaceRegex = new Regex(@"(?<=((/|-)namespace:\s*))((""[\w\s\d\x2e\\:]+"")|([\w\d\x2e\\:]+(?=\s*)))");
-        private static Regex outputRegex = new Regex(@"(?<=((/|-)output:\s*))((""[\w\s\d\x2e\\:]+"")|([\w\d\x2e\\:]+(?=\s*)))");
+        private static Regex outputRegex = new Regex(@"(?<=((/|-)output:\s*))((""[\w\s\d\x2e\\:/-]+"")|([\w\d\x2e\\:/-]+(?=\s*)))");
         /// <summary>
         /// Only "proxy" or "adapter" is accepted here. Any other value leaves the default "proxy"
         /// in place.

@@ -194,8 +194,8 @@ namespace Styx
 		/// </remarks>
 		public Exception Exception
 		{
-			// Exchange with the current value acts as a full-fence read of the field.
-			get { return Interlocked.Exchange<Exception>( ref _exception, _exception ); }
+			// A compare-exchange that never changes the field acts as a full-fence read of it.
+			get { return Interlocked.CompareExchange<Exception>( ref _exception, null, null ); }
 
 			set { Interlocked.Exchange<Exception>( ref _exception, value ); }
 		}
@@ -240,7 +240,7 @@ namespace Styx
 		{
 			// Same full-fence read pattern as Exception, so a result set on another thread is seen
 			// by EndOperation.
-			get { return Interlocked.Exchange<object>( ref _result, _result ); }
+			get { return Interlocked.CompareExchange<object>( ref _result, null, null ); }
 
 			set { Interlocked.Exchange<object>( ref _result, value ); }
 		}
@@ -257,23 +257,23 @@ namespace Styx
 		/// 
 		public void Complete( )
 		{
-			// prevent multiple invocation of completion procedure
-			if ( _isCompleted )
-			{
-				// Only the first call runs the completion steps; the check is outside the lock, so
-				// two racing callers can both pass it.
-				return;
-			}
-
-			// update completion flag
-			_completedSynchronously	= ( Thread.CurrentThread.ManagedThreadId == _threadId );
-			// The flag is set before the event is checked under the lock, so a handle created
-			// after this point starts signalled.
-			_isCompleted			= true;
-
-			// signal event if it was created
 			lock ( _lock )
 			{
+				// prevent multiple invocation of completion procedure
+				if ( _isCompleted )
+				{
+					// Only the first call runs the completion steps; the check and the flag are
+					// under the lock, so of two racing callers only one passes.
+					return;
+				}
+
+				// update completion flag
+				_completedSynchronously	= ( Thread.CurrentThread.ManagedThreadId == _threadId );
+				// The flag is set under the lock that creates the event, so a handle created
+				// after this point starts signalled.
+				_isCompleted			= true;
+
+				// signal event if it was created
 				if ( _event != null )
 				{
 					_event.Set( );

@@ -95,7 +95,7 @@ namespace Styx
 
         _logger.Write(Severity.Error, Category.Exception, ex.Message, ex.ToString());
 
-        throw ex;
+        throw;
       }
 
       lock (_lock)
@@ -149,7 +149,7 @@ namespace Styx
 
         _logger.Write(Severity.Error, Category.Exception, ex.Message, ex.ToString());
 
-        throw ex;
+        throw;
       }
 
       lock (_lock)
@@ -201,7 +201,7 @@ namespace Styx
 
         _logger.Write(Severity.Error, Category.Exception, ex.Message, ex.ToString());
 
-        throw ex;
+        throw;
       }
 
       lock (_lock)
@@ -254,7 +254,7 @@ namespace Styx
 
         _logger.Write(Severity.Error, Category.Exception, ex.Message, ex.ToString());
 
-        throw ex;
+        throw;
       }
 
       lock (_lock)

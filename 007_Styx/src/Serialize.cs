@@ -376,9 +376,15 @@ namespace Styx
 
 				method = typeof(T).GetMethod("Push");
 				int count = Int32FromStream(stream);
+				// The stack was written top first, so its items are pushed back bottom first.
+				List<object> items = new List<object>();
 				for (int i = 0; i < count; i++)
 				{
-					method.Invoke(value, new object[] { TypeFromStream(stream, typeof(T).GetGenericArguments()[0]) });
+					items.Add(TypeFromStream(stream, typeof(T).GetGenericArguments()[0]));
+				}
+				for (int i = items.Count - 1; i >= 0; i--)
+				{
+					method.Invoke(value, new object[] { items[i] });
 				}
 				return;
 			}
@@ -860,9 +866,15 @@ namespace Styx
 					MethodInfo method = type.GetMethod("Push");
 					object value = Activator.CreateInstance(type);
 					int count = Int32FromStream(stream);
+					// The stack was written top first, so its items are pushed back bottom first.
+					List<object> items = new List<object>();
 					for (int i = 0; i < count; i++)
 					{
-						method.Invoke(value, new object[] { TypeFromStream(stream, type.GetGenericArguments()[0]) });
+						items.Add(TypeFromStream(stream, type.GetGenericArguments()[0]));
+					}
+					for (int i = items.Count - 1; i >= 0; i--)
+					{
+						method.Invoke(value, new object[] { items[i] });
 					}
 					return value;
 				}
@@ -1160,7 +1172,8 @@ namespace Styx
 		static void VersionToStream (Stream stream, Version value)
 		{
 			// Build and Revision are -1 when unset, so Version(1, 2) is written as 1, 2, -1, -1.
-			// VersionFromStream turns that back into a two-part Version.
+			// VersionFromStream turns that back into a two-part Version, and 1, 2, 3, -1 into a
+			// three-part one.
 			Int32ToStream(stream, value.Major);
 			Int32ToStream(stream, value.Minor);
 			Int32ToStream(stream, value.Build);
@@ -1442,12 +1455,16 @@ namespace Styx
 			int versionMinor = Int32FromStream(stream);
 			int versionBuild = Int32FromStream(stream);
 			int versionRevision = Int32FromStream(stream);
-			// A negative Build or Revision marks a version written with only two parts. Those
-			// cannot be passed to the four-argument constructor, which rejects negative
+			// A negative Build or Revision marks a version written with only two or three parts.
+			// Those cannot be passed to the four-argument constructor, which rejects negative
 			// components.
-			if (versionBuild < 0 || versionRevision < 0)
+			if (versionBuild < 0)
 			{
 				return new Version(versionMajor, versionMinor);
+			}
+			if (versionRevision < 0)
+			{
+				return new Version(versionMajor, versionMinor, versionBuild);
 			}
 			return new Version(versionMajor, versionMinor, versionBuild, versionRevision);
 		}

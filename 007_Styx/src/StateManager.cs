@@ -132,11 +132,11 @@ namespace Styx
                     throw new ArgumentException(Properties.Resources.Msg_ObjectHasAlreadyBeenRegistered);
 
                 _objects.Add(obj);
-            }
 
-            // Runs outside the lock, so a slow Start or Pause on the new object does not block
-            // other registrations.
-            SynchronizeState(obj);
+                // Runs under the lock, so a stop or pause fanning out at the same time finds the
+                // new object already moved to the manager's state.
+                SynchronizeState(obj);
+            }
         }
 
         /// <summary>

@@ -53,9 +53,9 @@ namespace Styx
             Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
             foreach (Assembly assembly in assemblies)
             {
-                // Only assemblies already loaded are scanned; GetTypes can throw on assemblies
-                // whose types fail to load.
-                foreach (Type type in assembly.GetTypes())
+                // Only assemblies already loaded are scanned; types that fail to load are passed
+                // over.
+                foreach (Type type in GetLoadableTypes(assembly))
                 {
                     if (type.GUID == typeGuid)
                     {
@@ -106,7 +106,7 @@ namespace Styx
             Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
             foreach (Assembly assembly in assemblies)
             {
-                foreach (Type t in assembly.GetTypes())
+                foreach (Type t in GetLoadableTypes(assembly))
                 {
                     // The scan matches the bare full name only, so the first loaded assembly with
                     // that name wins.
@@ -129,6 +129,19 @@ namespace Styx
             }
 
             return null;
+        }
+
+        private static Type[] GetLoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                // The types that did load are kept; the others are null.
+                return Array.FindAll(ex.Types, t => t != null);
+            }
         }
 
         private static string GetTypeNameByAlias(string alias)

@@ -278,8 +278,9 @@ namespace Styx.Data
                         finally
                         {
                             // Reached with a live transaction only when an exception skipped the
-                            // commit, so any failure path undoes the call's work.
-                            if (smoTran != null)
+                            // commit, so any failure path undoes the call's work; one the server
+                            // already ended is left alone, so its error is not masked.
+                            if (smoTran != null && smoTran.Connection != null)
                             {
                                 smoTran.Rollback();
                             }
@@ -423,7 +424,7 @@ namespace Styx.Data
                             {
                                 reader.Close();
                             }
-                            if (smoTran != null)
+                            if (smoTran != null && smoTran.Connection != null)
                             {
                                 smoTran.Rollback();
                             }
@@ -543,7 +544,7 @@ namespace Styx.Data
                         }
                         finally
                         {
-                            if (smoTran != null)
+                            if (smoTran != null && smoTran.Connection != null)
                             {
                                 smoTran.Rollback();
                             }

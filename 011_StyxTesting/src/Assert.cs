@@ -643,10 +643,10 @@ namespace Styx.Testing
             }
 
             // type check
-            if (value != null && value.GetType() == expectedType)
+            if (value != null && expectedType != null && expectedType.IsInstanceOfType(value))
             {
-                // The type must match exactly. A subclass instance or an interface type fails,
-                // unlike an is-check.
+                // As with an is-check, an instance of a subclass or of an implementing class
+                // passes.
                 return;
             }
 
@@ -670,7 +670,7 @@ namespace Styx.Testing
             }
 
             // type check
-            if (value != null && value.GetType() == expectedType)
+            if (value != null && expectedType != null && expectedType.IsInstanceOfType(value))
             {
                 return;
             }
@@ -692,7 +692,7 @@ namespace Styx.Testing
             }
 
             // type check
-            if (value != null && value.GetType() == expectedType)
+            if (value != null && expectedType != null && expectedType.IsInstanceOfType(value))
             {
                 return;
             }
@@ -718,7 +718,7 @@ namespace Styx.Testing
             }
 
             // type check
-            if (value != null && value.GetType() == expectedType)
+            if (value != null && expectedType != null && expectedType.IsInstanceOfType(value))
             {
                 return;
             }
@@ -745,9 +745,10 @@ namespace Styx.Testing
             }
 
             // Different type, not null
-            if (value != null && value.GetType() != expectedType)
+            if (value != null && !expectedType.IsInstanceOfType(value))
             {
-                // Only the exact runtime type is rejected, so subclasses of expectedType pass.
+                // Instances of expectedType, its subclasses and its implementing classes are
+                // rejected.
                 return;
             }
 
@@ -755,7 +756,7 @@ namespace Styx.Testing
             var objects = new Dictionary<string, object>();
             objects.Add(Resources.Msg_Value, value);
             // Reaching here means either both arguments are null, which makes
-            // expectedType.FullName throw NullReferenceException, or the types match exactly.
+            // expectedType.FullName throw NullReferenceException, or the value is of the type.
             string message = string.Format(Resources.Tmp_NotInstanceOfExpected, expectedType.FullName);
             throw new AssertException(AssertType.IsNotInstanceOfType, message, objects);
         }
@@ -777,7 +778,7 @@ namespace Styx.Testing
             }
 
             // Different type, not null
-            if (value != null && value.GetType() != expectedType)
+            if (value != null && !expectedType.IsInstanceOfType(value))
             {
                 return;
             }
@@ -805,7 +806,7 @@ namespace Styx.Testing
             }
 
             // Different type, not null
-            if (value != null && value.GetType() != expectedType)
+            if (value != null && !expectedType.IsInstanceOfType(value))
             {
                 return;
             }
@@ -837,7 +838,7 @@ namespace Styx.Testing
             }
 
             // Different type, not null
-            if (value != null && value.GetType() != expectedType)
+            if (value != null && !expectedType.IsInstanceOfType(value))
             {
                 return;
             }

@@ -55,9 +55,8 @@ namespace Styx.Tools.TestingTool
                 args.IsCreate = true;
             }
             // A value is either quoted (may hold spaces) or a bare run of word characters, dots,
-            // backslashes and colons. Other characters such as '-' end a bare value, so
-            // "-assembly:my-tests.dll" yields "my".
-            regex = new System.Text.RegularExpressions.Regex(@"(?<=((/|-)assembly:\s*))(("+"\""+@"[\w\s\d\x2e\\:]+"+"\""+@")|([\w\d\x2e\\:]+(?=\s*)))");
+            // slashes, backslashes, hyphens and colons.
+            regex = new System.Text.RegularExpressions.Regex(@"(?<=((/|-)assembly:\s*))(("+"\""+@"[\w\s\d\x2e\\:/-]+"+"\""+@")|([\w\d\x2e\\:/-]+(?=\s*)))");
             match = regex.Match(lowerCommandLine);
             if (match.Success)
             {
@@ -65,14 +64,14 @@ namespace Styx.Tools.TestingTool
                 // The quoted form includes the quotes in the match, so they are trimmed off here.
                 args.AssemblyFile = value.Trim('"');
             }
-            regex = new System.Text.RegularExpressions.Regex(@"(?<=((/|-)project:\s*))(("+"\""+@"[\w\s\d\x2e\\:]+"+"\""+@")|([\w\d\x2e\\:]+(?=\s*)))");
+            regex = new System.Text.RegularExpressions.Regex(@"(?<=((/|-)project:\s*))(("+"\""+@"[\w\s\d\x2e\\:/-]+"+"\""+@")|([\w\d\x2e\\:/-]+(?=\s*)))");
             match = regex.Match(lowerCommandLine);
             if (match.Success)
             {
                 string value = commandLine.Substring(match.Index, match.Length);
                 args.ProjectFile = value.Trim('"');
             }
-            regex = new System.Text.RegularExpressions.Regex(@"(?<=((/|-)output:\s*))(("+"\""+@"[\w\s\d\x2e\\:]+"+"\""+@")|([\w\d\x2e\\:]+(?=\s*)))");
+            regex = new System.Text.RegularExpressions.Regex(@"(?<=((/|-)output:\s*))(("+"\""+@"[\w\s\d\x2e\\:/-]+"+"\""+@")|([\w\d\x2e\\:/-]+(?=\s*)))");
             match = regex.Match(lowerCommandLine);
             if (match.Success)
             {

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Styx.Configuration;
 using Styx.Logging;
@@ -21,6 +24,19 @@ namespace Styx.Tests
         public bool IsReadyForConfiguration { get { return Text == null; } }
 
         public void LoadConfiguration(XmlNode node) { Text = node.Attributes["text"].Value; }
+    }
+
+    public class LooksUpAnother
+    {
+        public static readonly ManualResetEvent Building = new ManualResetEvent(false);
+        public readonly object Found;
+
+        public LooksUpAnother(XmlNode node)
+        {
+            Building.Set();
+            Thread.Sleep(500);
+            Found = ObjectManager.GetObject(node.Attributes["other"].Value);
+        }
     }
 
     public class TextFactory : IFactory<object, XmlNode>
@@ -96,6 +112,51 @@ namespace Styx.Tests
             {
                 SerializationContext.Default = before;
             }
+        }
+
+        [Fact]
+        public void ObjectsAreListedWhileOneIsBuiltThatLooksUpAnother()
+        {
+            ObjectManager.RegisterObject("looked-up", "value");
+            ObjectManager.LoadConfig(Xml.Parse("<objects><object name='looking' type='Styx.Tests.LooksUpAnother, Styx.Tests' other='looked-up' /></objects>"));
+            Task<object> build = Task.Run(() => ObjectManager.GetObject("looking"));
+            Assert.True(LooksUpAnother.Building.WaitOne(10000));
+            Task<Dictionary<string, Type>> list = Task.Run(() => ObjectManager.Objects);
+            Assert.True(Task.WaitAll(new Task[] { build, list }, 10000));
+            Assert.Equal("value", ((LooksUpAnother)build.Result).Found);
+            Assert.Equal(typeof(LooksUpAnother), list.Result["looking"]);
+        }
+
+        [Fact]
+        public void TypeLookupsPassOverTypesThatCanNotLoad()
+        {
+            AppDomain domain = AppDomain.CreateDomain("unloadable", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(LookUpBesideAnUnloadableType);
+                Assert.Equal("Plain", domain.GetData("found"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void LookUpBesideAnUnloadableType()
+        {
+            // Derived's base class lies in an assembly that is not beside Broken.dll.
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "base"));
+            string basePath = Path.Combine(dir, "base", "Base.dll");
+            System.CodeDom.Compiler.CompilerParameters options = new System.CodeDom.Compiler.CompilerParameters(new string[0], basePath);
+            new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, "public class Base {}");
+            options = new System.CodeDom.Compiler.CompilerParameters(new[] { basePath }, Path.Combine(dir, "Broken.dll"));
+            new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options,
+                "[System.Runtime.InteropServices.Guid(\"5d0e8f32-8a4e-4c55-9a51-0c1f6a3b7e21\")] public class Plain {} public class Derived : Base {}");
+            Assembly.LoadFrom(Path.Combine(dir, "Broken.dll"));
+
+            if (TypeHelper.FindType(Guid.NewGuid(), false) == null && TypeHelper.FindType("No.Such.Type", false) == null)
+                AppDomain.CurrentDomain.SetData("found", TypeHelper.FindType(new Guid("5d0e8f32-8a4e-4c55-9a51-0c1f6a3b7e21"), true).Name);
         }
 
         [Fact]
@@ -242,6 +303,14 @@ namespace Styx.Tests
                 Assert.Equal(-5L, Serialize.ValueFromArray<long>(Serialize.ValueToArray<long>(-5L)));
                 Assert.Equal(new[] { 1, 2 }, Serialize.ValueFromArray<int[]>(Serialize.ValueToArray<int[]>(new[] { 1, 2 })));
                 Assert.Throws<NullReferenceException>(() => Serialize.ValueToArray<string>(null));
+
+                Assert.Equal(new Version(1, 2, 3), Serialize.ValueFromArray<Version>(Serialize.ValueToArray<Version>(new Version(1, 2, 3))));
+                Stack<int> stack = new Stack<int>(new[] { 1, 2, 3 });
+                byte[] stacked = Serialize.ValueToArray<Stack<int>>(stack);
+                Assert.Equal(stack, Serialize.ValueFromArray<Stack<int>>(stacked));
+                Stack<int> filled = new Stack<int>(new[] { 9 });
+                Serialize.ValueFromArray<Stack<int>>(stacked, filled);
+                Assert.Equal(stack, filled);
             }
             finally
             {

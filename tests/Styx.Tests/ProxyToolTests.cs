@@ -21,7 +21,7 @@ namespace Styx.Tests
         /// </summary>
         static string Generate(string assembly, string interfaceName, string type, out string output)
         {
-            string name = "Generated" + Guid.NewGuid().ToString("N");
+            string name = "Generated-" + Guid.NewGuid().ToString("N");
             output = ConfigurationTests.Run(Xml.Folder, "ProxyTool.exe /assembly:" + assembly + " /interface:" + interfaceName + " /type:" + type + " /output:" + name);
             return Path.Combine(Xml.Folder, name + ".cs");
         }

@@ -84,7 +84,7 @@ namespace Styx.Tests
         {
             string dir = Folder("SampleTests.dll");
             int exitCode;
-            string output = Tool(dir, "/assembly:SampleTests.dll /output:Results.xml", out exitCode);
+            string output = Tool(dir, "/assembly:SampleTests.dll /output:Sample-Results.xml", out exitCode);
             Assert.Contains("Class CalculatorTests:", output);
             Assert.Contains("  SumIsSix - SUCCEEDED", output);
             Assert.Contains("  CountIsFour - FAILED", output);
@@ -92,7 +92,7 @@ namespace Styx.Tests
             Assert.Equal(1, exitCode);
             Assert.True(File.Exists(Path.Combine(dir, "Styles", "Symbol-Check.png")));
 
-            ProcessStartInfo xsltproc = new ProcessStartInfo("xsltproc", "Results.xml") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            ProcessStartInfo xsltproc = new ProcessStartInfo("xsltproc", "Sample-Results.xml") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
             using (Process process = Process.Start(xsltproc))
             {
                 string html = process.StandardOutput.ReadToEnd();
@@ -108,7 +108,7 @@ namespace Styx.Tests
             ((XmlElement)selection.SelectSingleNode("/project/class/method[@name='CountIsFour']")).SetAttribute("enabled", "false");
             selection.Save(Path.Combine(dir, "Selection.xml"));
 
-            output = Tool(dir, "/assembly:SampleTests.dll /project:Selection.xml /output:Selected.xml", out exitCode);
+            output = Tool(dir, "/assembly:SampleTests.dll /project:" + Path.Combine(dir, "Selection.xml") + " /output:Selected.xml", out exitCode);
             Assert.DoesNotContain("CountIsFour", output);
             Assert.Contains("  SumIsSix - SUCCEEDED", output);
             Assert.Equal(0, exitCode);
@@ -161,6 +161,8 @@ namespace Styx.Tests
 
             Styx.Testing.AssertException type = Assert.Throws<Styx.Testing.AssertException>(() => TestingAssert.IsInstanceOfType("a", typeof(int)));
             Assert.Equal("Instance of type 'System.Int32' expected.", type.Message);
+            TestingAssert.IsInstanceOfType("a", typeof(IComparable));
+            Assert.Throws<Styx.Testing.AssertException>(() => TestingAssert.IsNotInstanceOfType("a", typeof(object)));
 
             Styx.Testing.AssertException extra = Assert.Throws<Styx.Testing.AssertException>(() => TestingAssert.IsTrue(false, "custom", 7, 8));
             Assert.Equal(8, extra.Objects["Value [1]"]);

@@ -359,7 +359,7 @@ namespace Styx.Configuration
             }
 
             // return converted via type converter value when all checks are passed!
-            return (TValue) typeConverter.ConvertFrom( node.InnerXml );
+            return (TValue) typeConverter.ConvertFrom( node.InnerText );
         }
 
         /// <summary>

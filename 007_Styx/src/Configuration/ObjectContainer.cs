@@ -144,17 +144,18 @@ namespace Styx.Configuration
 				}
 
 				_isDisposed = true;
-			}
 
-			// dispose object if possible
-			if ( _needDispose && _object is IDisposable )
-			{
-				( (IDisposable) _object ).Dispose( );
-			}
+				// dispose object if possible
+				if ( _needDispose && _object is IDisposable )
+				{
+					( (IDisposable) _object ).Dispose( );
+				}
 
-			// Cleared outside the lock, so Value racing with Dispose may rebuild from XML.
-			_object = null;
-			_config = null;
+				// Cleared under the lock, so Value racing with Dispose neither hands out the
+				// disposed object nor rebuilds it from XML.
+				_object = null;
+				_config = null;
+			}
 		}
 
 		/// <summary>
@@ -225,6 +226,11 @@ namespace Styx.Configuration
 			{
 				lock ( _lock )
 				{
+					if ( _isDisposed )
+					{
+						throw new ObjectDisposedException( _name );
+					}
+
 					// check if object was already created
 					if ( _object != null )
 					{

@@ -90,16 +90,20 @@ namespace Styx.Configuration
       get
       {
         Dictionary<string, Type> toReturn;
+        List<KeyValuePair<string, ObjectContainer>> items;
 
         lock (_objects)
         {
           // Returns a snapshot copy, so later registrations do not appear in it.
           toReturn = new Dictionary<string, Type>();
+          items = new List<KeyValuePair<string, ObjectContainer>>(_objects);
+        }
 
-          foreach (KeyValuePair<string, ObjectContainer> item in _objects)
-          {
-            toReturn.Add(item.Key, item.Value.ValueType);
-          }
+        // Types are read outside the registry lock: a container creating its object holds its
+        // own lock and may look up other objects by name.
+        foreach (KeyValuePair<string, ObjectContainer> item in items)
+        {
+          toReturn.Add(item.Key, item.Value.ValueType);
         }
 
         return toReturn;
