@@ -65,8 +65,8 @@ namespace Styx.Net.Services
                 }
                 _pingPeriod = value;
                 // Changing the period clears the fault count, so faults from the old period never
-                // count toward a close under the new one.
-                _faults = 0;
+                // count toward a close under the new one. The reset takes the counter's lock.
+                ResetCounter();
                 // Both the due time and the interval are reset, so the first tick under the new
                 // period comes one full new period from now.
                 _timer.Change(_pingPeriod, _pingPeriod);

@@ -53,7 +53,8 @@ namespace Styx.Tests
                 Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.Connect("127.0.0.1", port);
                 TcpChannel client = new TcpChannel(socket, new StyxChannelProtocol());
-                client.Open();
+                QueueChannel queue = new QueueChannel(client);
+                queue.Open();
                 IChannel server = Accepted(connected);
                 Assert.IsType<TcpChannel>(server);
                 server.Open();
@@ -70,6 +71,9 @@ namespace Styx.Tests
                 Assert.Equal(ChannelState.Closed, server.State);
                 Assert.Same(server, Accepted(disconnected));
                 Assert.Throws<InvalidOperationException>(() => client.Send(new Packet()));
+                // A send that can't start leaves the queue free for the next one.
+                Assert.Throws<InvalidOperationException>(() => queue.BeginSend(new Packet(), null, null));
+                Assert.Throws<InvalidOperationException>(() => queue.BeginSend(new Packet(), null, null));
             }
         }
 

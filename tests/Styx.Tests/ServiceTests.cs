@@ -24,16 +24,21 @@ namespace Styx.Tests
 
         [OneWayCall]
         void Record(string text);
+
+        void LastCode(out ResultCode code);
     }
 
     [NetworkService(InstanceType = InstanceType.PerSession)]
     [Guid("9D4F1A63-2E8B-47C0-B5D9-6A1F3E2C8B07")]
-    public class CalculatorService : ICalculator
+    public class CalculatorService : ICalculator, IDisposable
     {
+        public static readonly ManualResetEvent Destroyed = new ManualResetEvent(false);
         public static readonly BlockingCollection<string> Recorded = new BlockingCollection<string>();
+        public static CallingContext Context;
 
         public int Divide(int dividend, int divisor, out int remainder)
         {
+            Context = CallingContext.Current;
             remainder = dividend % divisor;
             return dividend / divisor;
         }
@@ -46,6 +51,16 @@ namespace Styx.Tests
         public void Record(string text)
         {
             Recorded.Add(text);
+        }
+
+        public void LastCode(out ResultCode code)
+        {
+            code = Results.PropertyValueOutOfRange;
+        }
+
+        public void Dispose()
+        {
+            Destroyed.Set();
         }
     }
 
@@ -65,7 +80,6 @@ namespace Styx.Tests
         }
     }
 
-    public delegate int AskHandler(object sender, int x);
     public delegate void QueryHandler(object sender, int q, out int answer);
     public delegate int AdjustHandler(object sender, int a, [In, Out] ref int b);
     public delegate void TwiceHandler(object sender, ref int value, out int before);
@@ -74,7 +88,7 @@ namespace Styx.Tests
     [Guid("3E8A5C17-6B2D-4F90-A1C4-7D5E9B0F2A68")]
     public interface IQuestions
     {
-        event AskHandler Ask;
+        event QuestionService.AskHandler Ask;
         event QueryHandler Query;
         event AdjustHandler Adjust;
         [ParallelCall]
@@ -85,6 +99,8 @@ namespace Styx.Tests
     [Guid("B71F4E0A-92C6-4D3B-8E5A-0C6D2F9A1B84")]
     public class QuestionService : IQuestions
     {
+        public delegate int AskHandler(object sender, int x);
+
         public static QuestionService Instance;
 
         public QuestionService() { Instance = this; }
@@ -109,7 +125,7 @@ namespace Styx.Tests
     {
         public readonly ServiceHost Host;
         public readonly ProxyChannel Channel;
-        private readonly Process _stunnel;
+        internal readonly Process _stunnel;
 
         public HostFixture()
         {
@@ -137,7 +153,8 @@ namespace Styx.Tests
             Channel.Dispose();
             Host.Stop();
             Host.Dispose();
-            _stunnel.Kill();
+            if (!_stunnel.HasExited)
+                _stunnel.Kill();
         }
     }
 
@@ -200,6 +217,11 @@ namespace Styx.Tests
             int value = 21;
             calculator.Double(ref value);
             Assert.Equal(42, value);
+            ResultCode code;
+            calculator.LastCode(out code);
+            Assert.True(code == Results.PropertyValueOutOfRange);
+            // A saved context lists its own service's sessions from another thread.
+            Assert.Contains(CalculatorService.Context.Session, CalculatorService.Context.GetActiveSessions());
 
             NetworkException ex = Assert.Throws<NetworkException>(() => calculator.Divide(1, 0, out remainder));
             Assert.StartsWith("System.DivideByZeroException, ", ex.Message);
@@ -231,7 +253,7 @@ namespace Styx.Tests
         {
             HostFixture fixture = new HostFixture();
             IQuestions questions = fixture.Channel.CreateProxy<IQuestions>(typeof(QuestionService).GUID);
-            AskHandler ask = (sender, x) => x * 10;
+            QuestionService.AskHandler ask = (sender, x) => x * 10;
             questions.Ask += ask;
             questions.Query += (object sender, int q, out int reply) => reply = q * 3;
             questions.Adjust += (object sender, int x, ref int y) => { y += 50; return x + y; };
@@ -267,6 +289,86 @@ namespace Styx.Tests
             fixture.Dispose();
             Assert.True(disconnected.WaitOne(10000));
             Assert.Throws<NullReferenceException>(() => service.RaiseQuery(4, out answer));
+        }
+    }
+
+    /// <summary>
+    /// Channels to a closed port; each one after the first takes three seconds to be made.
+    /// </summary>
+    public class SlowFactory : IFactory<IChannel>
+    {
+        public int Created;
+        private readonly SslChannelFactory _factory = new SslChannelFactory(Xml.Parse(
+            "<factory><url>127.0.0.1:" + Tls.FreePort() + "</url><serverName>localhost</serverName></factory>"));
+
+        public IChannel Create()
+        {
+            if (Interlocked.Increment(ref Created) > 1)
+                Thread.Sleep(3000);
+            return _factory.Create();
+        }
+    }
+
+    public class ProxyChannelTests
+    {
+        static ProxyChannel Reopening(SlowFactory factory, out IAsyncResult open)
+        {
+            ProxyChannel channel = new ProxyChannel(factory);
+            channel.ReopenInterval = TimeSpan.FromSeconds(1);
+            open = channel.BeginOpen(null, null);
+            Assert.True(SpinWait.SpinUntil(() => factory.Created > 1, 10000));
+            return channel;
+        }
+
+        [Fact]
+        public void AReopenThatIsStoppedFailsTheOpen()
+        {
+            IAsyncResult open;
+            ProxyChannel off = Reopening(new SlowFactory(), out open);
+            off.AutoReopen = false;
+            Assert.Throws<Exception>(() => off.EndOpen(open));
+            Assert.Equal(ChannelState.Faulted, off.State);
+            off.Dispose();
+            off.Dispose();
+
+            // Disposed while a connect outlasts twice the interval, the reopen still ends.
+            ProxyChannel disposed = Reopening(new SlowFactory(), out open);
+            disposed.Dispose();
+            Assert.True(open.AsyncWaitHandle.WaitOne(10000));
+            Assert.Equal("Canceled", Assert.Throws<Exception>(() => disposed.EndOpen(open)).Message);
+        }
+
+        [Fact]
+        public void ProxiesAndReopensFollowTheChannel()
+        {
+            using (HostFixture fixture = new HostFixture())
+            {
+                // A proxy disposed while the channel is closed gives back its reference, so the
+                // last proxy after a reopen destroys the instance.
+                Type proxyType = Styx.Net.Services.Infrastructure.InterfaceManager.GetInterfaceProxyType(typeof(ICalculator));
+                Func<ICalculator> create = () => (ICalculator)Activator.CreateInstance(proxyType, typeof(CalculatorService).GUID, typeof(ICalculator), fixture.Channel);
+                ICalculator first = create();
+                fixture.Channel.Close();
+                ((IDisposable)first).Dispose();
+                fixture.Channel.Open();
+                CalculatorService.Destroyed.Reset();
+                ICalculator second = create();
+                int remainder;
+                Assert.Equal(3, second.Divide(17, 5, out remainder));
+                ((IDisposable)second).Dispose();
+                Assert.True(CalculatorService.Destroyed.WaitOne(10000));
+
+                // A reopen after a fault that ends because AutoReopen is off leaves it Faulted.
+                AutoResetEvent faulted = new AutoResetEvent(false);
+                fixture.Channel.ReopenInterval = TimeSpan.FromSeconds(1);
+                fixture.Channel.AutoReopen = true;
+                fixture.Channel.Faulted += (sender, e) => faulted.Set();
+                fixture._stunnel.Kill();
+                Assert.True(faulted.WaitOne(10000));
+                fixture.Channel.AutoReopen = false;
+                Assert.True(faulted.WaitOne(10000));
+                Assert.Equal(ChannelState.Faulted, fixture.Channel.State);
+            }
         }
     }
 

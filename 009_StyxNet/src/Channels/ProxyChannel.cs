@@ -263,25 +263,31 @@ namespace Styx.Net.Channels
             }
             lock (_lock)
             {
-                CheckDisposed();
                 // The flag is set under the lock before the channel's cleanup, so every later
-                // checked call throws ObjectDisposedException, including a second Dispose.
+                // checked call throws ObjectDisposedException; a second Dispose does nothing.
+                if (_isDisposed)
+                {
+                    return;
+                }
                 _isDisposed = true;
             }
             //Закрываем события
             if (_exitEvent != null)
             {
                 _exitEvent.Set();
-                if (_waitEvent != null)
+                // Same bounded wait as in CloseChannel. The events are then closed for good,
+                // which makes any later ReopenChannel return early; a reopen still running after
+                // the wait keeps them, so it sees the exit event and ends.
+                if ((_waitEvent == null) || _waitEvent.WaitOne(TimeSpan.FromSeconds(_reopenInterval.TotalSeconds * 2.0), false))
                 {
-                    // Same bounded wait as in CloseChannel, but the events are then closed for
-                    // good, which makes any later ReopenChannel return early.
-                    _waitEvent.WaitOne(TimeSpan.FromSeconds(_reopenInterval.TotalSeconds * 2.0), false);
-                    _waitEvent.Close();
-                    _waitEvent = null;
+                    if (_waitEvent != null)
+                    {
+                        _waitEvent.Close();
+                        _waitEvent = null;
+                    }
+                    _exitEvent.Close();
+                    _exitEvent = null;
                 }
-                _exitEvent.Close();
-                _exitEvent = null;
             }
 
             DestroyPrimaryChannel();
@@ -1551,6 +1557,12 @@ namespace Styx.Net.Channels
                 {
                     if (!_autoReopen)
                     {
+                        // A reopen started by BeginOpen reports that it gave up, so EndOpen does
+                        // not mark the channel Opened.
+                        if (asyncResult != null)
+                        {
+                            asyncResult.Exception = new Exception("Canceled");
+                        }
                         break;
                     }
                     reopenInterval = _reopenInterval;
@@ -1651,7 +1663,11 @@ namespace Styx.Net.Channels
             else if ((this.State != ChannelState.Opened) && (this.State != ChannelState.Closing))
             {//Событие Faulted, если открыться не получилось
                 // A fault-driven reopen that ends without opening, while no close is running,
-                // reports Faulted. The state itself is not changed here.
+                // leaves the channel Faulted and reports it, so it can be opened again.
+                lock (_lock)
+                {
+                    this._state = ChannelState.Faulted;
+                }
                 EventHelper.OnEvent(new EventContext(Faulted, this, EventArgs.Empty, _logger, false));
             }
             // _reopening stays true until this point. Until then FaultedHandler ignores faults

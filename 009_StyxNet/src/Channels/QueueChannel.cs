@@ -73,7 +73,17 @@ namespace Styx.Net.Channels
                 if (!_sendWorking)
                 {
                     _sendWorking = true;
-                    _channel.BeginSend(asyncResult.Data, SendCallback, asyncResult);
+                    try
+                    {
+                        _channel.BeginSend(asyncResult.Data, SendCallback, asyncResult);
+                    }
+                    catch
+                    {
+                        // A send that fails to start leaves none running, so the next packet is
+                        // sent rather than queued behind it for ever.
+                        _sendWorking = false;
+                        throw;
+                    }
                 }
             }
 

@@ -116,8 +116,9 @@ namespace Styx.Net.Hosts
             node = config.SelectSingleNode("protocolFactory");
             if (node == null)
             {
-                throw new Exception(String.Format(CultureInfo.InvariantCulture,
-                                                  "Configuration doesn't have protocolFactory"));
+                throw new ConfigurationException(
+                    String.Format(CultureInfo.InvariantCulture, Resources.Tmp_ConfigNodeDoesNotHaveChildNode,
+                                  config.LocalName, "protocolFactory"));
             }
             _protocolFactory = ConfigurationManager.ReadValue<IFactory<IChannelProtocol>>(node, null);
         }
@@ -620,6 +621,20 @@ namespace Styx.Net.Hosts
                 // The whole rebind decision runs under the lock, so it cannot interleave with
                 // Open, Close or AcceptCallback.
                 NetworkInterface adapter = GetNetworkInterface(_interfaceId);
+                IPAddress addr = null;
+                try
+                {
+                    if (adapter != null)
+                    {
+                        addr = GetIPAddress(adapter);
+                    }
+                }
+                catch (Exception)
+                {
+                    // An adapter that has lost its IPv4 address is handled as one that has gone;
+                    // a later event binds again.
+                    adapter = null;
+                }
                 if (adapter == null)
                 {
                     //our interface has gone or ip address has changed.
@@ -656,10 +671,6 @@ namespace Styx.Net.Hosts
                 }
                 else
                 {
-                    // This throws when the adapter exists but has no IPv4 address. The exception
-                    // then escapes into the NetworkChange callback.
-                    IPAddress addr = GetIPAddress(adapter);
-
                     if (_socket != null)
                     {
                         string tmp = "";

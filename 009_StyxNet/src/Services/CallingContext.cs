@@ -85,9 +85,9 @@ namespace Styx.Net.Services
         /// </summary>
         public List<ISession> GetActiveSessions()
         {
-            // Uses the thread's current context for the service id, not this instance, so calling
-            // this on a context that is not Current may query another service.
-            IServiceReference service = _session.GetService(Current._serviceId);
+            // Uses this context's own service id, so a saved context queries its own service
+            // from any thread.
+            IServiceReference service = _session.GetService(_serviceId);
             return service.GetActiveSessions();
         }
 

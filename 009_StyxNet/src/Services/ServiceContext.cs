@@ -22,8 +22,8 @@ namespace Styx.Net.Services
         }
 
         /// <summary>
-        /// Created lazily on first read; two threads reading it at the same moment may each get a
-        /// different object.
+        /// Created lazily on first read; of two threads reading it at the same moment only one
+        /// stores its object, so both get the same one.
         /// </summary>
         protected Object LockObject
         {
@@ -31,7 +31,7 @@ namespace Styx.Net.Services
             {
                 if (_lockObject == null)
                 {
-                    _lockObject = new Object();
+                    System.Threading.Interlocked.CompareExchange(ref _lockObject, new Object(), null);
                 }
                 return _lockObject;
             }

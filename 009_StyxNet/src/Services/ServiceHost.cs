@@ -387,12 +387,11 @@ namespace Styx.Net.Services
             // Without a "host" node the current channel is kept unchanged.
             if (hostNode != null)
             {
-                _host = ConfigurationManager.ReadValue<IChannelHost>(hostNode, null, null);
+                // The setter unsubscribes the old host, disposes it if owned and subscribes the
+                // new one.
+                Host = ConfigurationManager.ReadValue<IChannelHost>(hostNode, null, null);
                 if (_host != null)
                 {
-                    //subscribe on _host events
-                    _host.Connected += _host_ConnectedHandler;
-                    _host.Disconnected += _host_DisconnectedHandler;
                     // This host was built here, so this object owns it and disposes it on
                     // replacement or Dispose.
                     _isHostNeededDispose = true;

@@ -61,14 +61,15 @@ namespace Styx.Net.Services.Infrastructure
     /// </summary>
     static private string GetTypeName( Type type )
     {
+      // A nested type's FullName joins it to its declaring type with '+', which C# writes as '.'.
       if ( !type.IsGenericType )
-        return type.FullName;
+        return type.FullName.Replace( '+', '.' );
 
       StringBuilder sb = new StringBuilder();
 
       // Drops the arity suffix, so "System.Collections.Generic.List`1" becomes
       // "System.Collections.Generic.List".
-      sb.Append( type.GetGenericTypeDefinition().FullName.Substring( 0, type.GetGenericTypeDefinition().FullName.LastIndexOf( '`' ) ) );
+      sb.Append( type.GetGenericTypeDefinition().FullName.Substring( 0, type.GetGenericTypeDefinition().FullName.LastIndexOf( '`' ) ).Replace( '+', '.' ) );
       sb.Append( "<" );
 
       foreach ( Type t in type.GetGenericArguments() )
@@ -616,9 +617,9 @@ namespace Styx.Net.Services.Infrastructure
             foreach ( ParameterInfo param in parameters )
             {
               ArgumentDirection direction = GetArgumentDirection( param );
-              // For by-ref parameters, FullName ends in '&' ("System.Int32&"). Trimming it names
-              // the element type that the local variable needs.
-              Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+              // For by-ref parameters, the element type ("System.Int32" of "System.Int32&") is the
+              // type that the local variable needs.
+              Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
               if ( ( direction & ArgumentDirection.In ) != 0 )
               {
@@ -689,7 +690,7 @@ namespace Styx.Net.Services.Infrastructure
             foreach ( ParameterInfo param in methodInfo.GetParameters() )
             {
               ArgumentDirection direction = GetArgumentDirection( param );
-              Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+              Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
               // Input-only slots get an empty array as a placeholder, which keeps later results at
               // their parameter index.
@@ -729,7 +730,7 @@ namespace Styx.Net.Services.Infrastructure
               foreach ( ParameterInfo param in endMethod.GetParameters() )
               {
                 ArgumentDirection direction = GetArgumentDirection( param );
-                Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+                Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
 
                 if ( argType == typeof( IAsyncResult ) )
@@ -747,7 +748,7 @@ namespace Styx.Net.Services.Infrastructure
                 foreach ( ParameterInfo param2 in methodInfo.GetParameters() )
                 {
                   ArgumentDirection direction2 = GetArgumentDirection( param2 );
-                  Type argType2 = param2.ParameterType.IsByRef == false ? param2.ParameterType : System.Type.GetType( param2.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+                  Type argType2 = param2.ParameterType.IsByRef == false ? param2.ParameterType : param2.ParameterType.GetElementType();
 
                   if ( param2.ParameterType == typeof( AsyncCallback ) && param2.Name == "callback" )
                     continue;
@@ -817,7 +818,7 @@ namespace Styx.Net.Services.Infrastructure
               foreach ( ParameterInfo param in methodInfo.GetParameters() )
               {
                 ArgumentDirection direction = GetArgumentDirection( param );
-                Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+                Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
                 if ( param.ParameterType.IsClass && param.ParameterType.IsByRef == false && ( direction & ArgumentDirection.Out ) != 0 )
                   endMethodCond.TrueStatements.Add( new CodeMethodInvokeExpression( new CodeMethodReferenceExpression( new CodeArgumentReferenceExpression( "__parameters" ), "Add" ),
@@ -830,7 +831,7 @@ namespace Styx.Net.Services.Infrastructure
               foreach ( ParameterInfo param in endMethod.GetParameters() )
               {
                 ArgumentDirection direction = GetArgumentDirection( param );
-                Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+                Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
                 if ( param.ParameterType == typeof( IAsyncResult ) )
                   continue;
@@ -1002,7 +1003,7 @@ namespace Styx.Net.Services.Infrastructure
         foreach ( ParameterInfo param in eventInfo.EventHandlerType.GetMethod( "Invoke" ).GetParameters() )
         {
           ArgumentDirection direction = GetArgumentDirection( param );
-          Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+          Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
           CodeParameterDeclarationExpression parDecl = new CodeParameterDeclarationExpression();
           parDecl.Type = new CodeTypeReference( argType );
@@ -1066,7 +1067,7 @@ namespace Styx.Net.Services.Infrastructure
           foreach ( ParameterInfo param in pars )
           {
             ArgumentDirection direction = GetArgumentDirection( param );
-            Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+            Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
             // ignore sender parameter
             if ( param.ParameterType == typeof( Object ) || param.Name == "sender" )
@@ -1308,7 +1309,7 @@ namespace Styx.Net.Services.Infrastructure
           else
           {
             ArgumentDirection direction = GetArgumentDirection( param );
-            Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+            Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
             if ( param.ParameterType.IsByRef || param.IsOut )
               isOneWay = false;
@@ -1366,7 +1367,7 @@ namespace Styx.Net.Services.Infrastructure
               continue;
 
             ArgumentDirection direction = GetArgumentDirection( param );
-            Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+            Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
             if ( ( direction & ArgumentDirection.Out ) == 0 )
               // set empty results for Input arguments
@@ -1479,7 +1480,7 @@ namespace Styx.Net.Services.Infrastructure
           foreach ( ParameterInfo param in parameters )
           {
             ArgumentDirection direction = GetArgumentDirection( param );
-            Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+            Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
             CodeParameterDeclarationExpression parDecl = new CodeParameterDeclarationExpression();
             parDecl.Name = param.Name;
@@ -1606,7 +1607,7 @@ namespace Styx.Net.Services.Infrastructure
                     continue;
 
                   ArgumentDirection direction = GetArgumentDirection( param );
-                  Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+                  Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
                   if ( ( direction & ArgumentDirection.Out ) != 0 )
                   // fill all class arguments
@@ -1625,7 +1626,7 @@ namespace Styx.Net.Services.Infrastructure
             foreach ( ParameterInfo param in parameters )
             {
               ArgumentDirection direction = GetArgumentDirection( param );
-              Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : System.Type.GetType( param.ParameterType.FullName.TrimEnd( new char[] { '&' } ) );
+              Type argType = param.ParameterType.IsByRef == false ? param.ParameterType : param.ParameterType.GetElementType();
 
               // The IAsyncResult of an End method does not advance the counter, matching the
               // adapter, which skips it when building its reply.

@@ -63,15 +63,25 @@ namespace Styx.Net.Services.Infrastructure
                     _serviceReferences[_callProvider][_serviceId].IsCreated = false;
                     instanceNeedsToBeCreated = true;
                 }
-            }
 
-            // When the channel is not open yet, creation is left to the Opened handler.
-            if (_callProvider.State == ChannelState.Opened)
-            {
-                if (instanceNeedsToBeCreated)
+                // When the channel is not open yet, creation is left to the Opened handler. It
+                // runs under the lock, so a second proxy for the service waits for the instance.
+                if (_callProvider.State == ChannelState.Opened)
                 {
-                    _callProvider.CreateInstance(_serviceId);
-                    _serviceReferences[_callProvider][_serviceId].IsCreated = true;
+                    if (instanceNeedsToBeCreated)
+                    {
+                        try
+                        {
+                            _callProvider.CreateInstance(_serviceId);
+                        }
+                        catch
+                        {
+                            // A proxy that can't be built gives back its reference and handlers.
+                            Dispose();
+                            throw;
+                        }
+                        _serviceReferences[_callProvider][_serviceId].IsCreated = true;
+                    }
                 }
             }
             #endregion
@@ -100,11 +110,10 @@ namespace Styx.Net.Services.Infrastructure
 
             lock (_serviceReferences)
             {
-                // The count is only lowered while IsCreated is true, so after a fault or close the
-                // entry keeps its count and stays in the table.
+                // The count is lowered even after a fault or close, so the last proxy always
+                // removes the entry.
                 if (_serviceReferences.ContainsKey(_callProvider) &&
-                    _serviceReferences[_callProvider].ContainsKey(_serviceId) &&
-                    _serviceReferences[_callProvider][_serviceId].IsCreated)
+                    _serviceReferences[_callProvider].ContainsKey(_serviceId))
                 {
                     _serviceReferences[_callProvider][_serviceId].Counter -= 1;
 
@@ -112,7 +121,7 @@ namespace Styx.Net.Services.Infrastructure
                     // left, the provider key too.
                     if (_serviceReferences[_callProvider][_serviceId].Counter <= 0)
                     {
-                        if (_callProvider.State == ChannelState.Opened)
+                        if (_serviceReferences[_callProvider][_serviceId].IsCreated && _callProvider.State == ChannelState.Opened)
                         {
                             _callProvider.DestroyInstance(_serviceId);
                         }

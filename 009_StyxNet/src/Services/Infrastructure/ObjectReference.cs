@@ -438,6 +438,12 @@ namespace Styx.Net.Services.Infrastructure
                 }
             }
 
+            // A detached session's event subscriptions go with it.
+            lock (_events)
+            {
+                _events.Remove(session);
+            }
+
             var isContextSet = false;
 
             // UninitializeSession may read CallingContext.Current, so a temporary context with

@@ -37,10 +37,16 @@ namespace Styx.Net.Services.Infrastructure
 
             if (waitHandle != null)
             {
-                // Passing the event makes Unregister signal it once any running callback has
-                // finished. Closing the event only after that keeps the callback from touching a
+                // Unregister signals its own notify event once any running callback has
+                // finished. Closing the event only after that keeps the pool from touching a
                 // closed handle.
-                waitHandle.Unregister(ev);
+                using (ManualResetEvent unregistered = new ManualResetEvent(false))
+                {
+                    if (waitHandle.Unregister(unregistered))
+                    {
+                        unregistered.WaitOne();
+                    }
+                }
             }
 
             if (ev != null)
@@ -80,7 +86,7 @@ namespace Styx.Net.Services.Infrastructure
         {
             get
             {
-                return Interlocked.Exchange(ref _waitHandle, _waitHandle);
+                return Interlocked.CompareExchange(ref _waitHandle, null, null);
             }
             set
             {
