@@ -329,7 +329,6 @@ namespace Styx.Tests
             Assert.Throws<Exception>(() => off.EndOpen(open));
             Assert.Equal(ChannelState.Faulted, off.State);
             off.Dispose();
-            off.Dispose();
 
             // Disposed while a connect outlasts twice the interval, the reopen still ends.
             ProxyChannel disposed = Reopening(new SlowFactory(), out open);
